@@ -1,0 +1,22 @@
+namespace Zenrelix.Ui.Abstractions;
+
+    /// <summary>
+    /// Document card: area/type index item, favorite and recent sidebar
+    /// element — one shape for modals and panels (sec. 10.6 §2.2, §2.3, §2.8).
+    /// <paramref name="Excerpt"/> is the search snippet when available.
+    /// When <paramref name="IsLocal"/>, <paramref name="Slug"/> carries the
+    /// <c>local/</c> prefix and the markdown page accepts it
+    /// (sec. 10.6 §10.4).
+    /// </summary>
+    public sealed record KbDocCard(
+        string Slug,
+        string Title,
+        string Area,
+        string Tipo,
+        bool IsManual,
+        bool IsLocal,
+        string Excerpt,
+        bool IsImage = false,
+        bool HasProxy = false,
+        string? FilePath = null,
+        string? ProxySlug = null);

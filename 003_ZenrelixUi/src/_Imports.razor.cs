@@ -1,0 +1,11 @@
+namespace Zenrelix.Ui;
+
+/// <summary>
+/// Holds nothing; Execute is empty and does no work.
+/// </summary>
+public class _Imports
+{
+    protected void Execute()
+    {
+    }
+}

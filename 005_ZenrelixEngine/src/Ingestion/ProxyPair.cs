@@ -1,0 +1,6 @@
+using Zenrelix.Engine.Content;
+
+namespace Zenrelix.Engine.Ingestion;
+
+/// <summary>A proxy↔attachment match.</summary>
+public sealed record ProxyPair(KbDocument Proxy, KbDocument Attachment);

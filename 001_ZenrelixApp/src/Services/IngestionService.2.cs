@@ -115,14 +115,14 @@ public sealed class IngestionService
         var todos = new List<ProxyTodo>();
         foreach (var t in effectiveTriage)
         {
-            if (t.Class is not (PdfClass.TavolaProgetto or PdfClass.Scansione) || t.HasProxy) continue;
+            if (t.Class is not (PdfClass.DisegnoTavola or PdfClass.ImmagineNonCercabile) || t.HasProxy) continue;
             // Separators are normalised so DeriveArea, which splits on '/', also works for
             // backslash paths.
             var rel = t.RelativePath.Replace('\\', '/');
             var file = Path.GetFileName(rel);
             var area = DeriveArea(rel);
             var title = Humanize(Path.GetFileNameWithoutExtension(file));
-            var kind = t.Class == PdfClass.TavolaProgetto ? "tavola" : "scansione";
+            var kind = t.Class == PdfClass.DisegnoTavola ? "tavola" : "scansione";
             var skeleton = ProxyScaffold.BuildProxySkeleton(file, title, area, kind);
             var prompt = ProxyScaffold.BuildPortablePrompt(file, title, area);
             todos.Add(new ProxyTodo(rel, file, ProxyScaffold.TwinMdName(file), title, area, t.Class, skeleton, prompt));

@@ -82,7 +82,7 @@ public sealed class LocalKbBackend : IKbBackend
         }
         var cards = DocListing.Visible(kb.Documents).Select(d =>
         {
-            var isUnrecognized = d.Kind == DocKind.Unrecognized;
+            var isUnrecognized = d.Kind == DocKind.Image;
             var snippet = isUnrecognized ? d.RelativePath : (d.IsManual ? "Manuale PDF" : Snippet(kb, d));
             // Applied again because unrecognized files show their relative path, which the Snippet
             // helper's own cut does not cover; a 200-char path becomes 180 chars plus an ellipsis.
@@ -136,9 +136,10 @@ public sealed class LocalKbBackend : IKbBackend
     /// </summary>
     private static SearchMode Map(KbSearchMode m) => m switch
     {
-        KbSearchMode.Textual => SearchMode.Textual,
+        KbSearchMode.Fulltext => SearchMode.Fulltext,
         KbSearchMode.Semantic => SearchMode.Semantic,
         KbSearchMode.Hybrid => SearchMode.Hybrid,
-        _ => SearchMode.Auto,
+        KbSearchMode.Title => SearchMode.Title,
+        _ => SearchMode.Hybrid,
     };
 }

@@ -43,7 +43,7 @@ namespace Zenrelix.Ui.Services
                     {
                         id = $"{e.Source}__{e.Target}__{e.Kind}", source = e.Source, target = e.Target,
                         kind = e.Kind switch { EdgeKind.Wikilink => "wikilink", EdgeKind.Embed => "embed",
-                                               EdgeKind.ImageProxy => "proxy", _ => "semantic" },
+                                               EdgeKind.Proxy => "proxy", _ => "semantic" },
                         weight = e.Weight,
                     },
                 }).ToList(),

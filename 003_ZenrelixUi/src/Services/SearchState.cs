@@ -46,7 +46,7 @@ public sealed class SearchState
         SemanticAvailable = info.SemanticAvailable;
         // Hybrid is the default only when the backend reports semantic search; otherwise full
         // text.
-        Mode = SemanticAvailable ? SearchMode.Hybrid : SearchMode.FullText;
+        Mode = SemanticAvailable ? SearchMode.Hybrid : SearchMode.Fulltext;
         _init = true;
     }
 
@@ -79,7 +79,7 @@ public sealed class SearchState
     private static KbSearchMode Map(Engine.Search.SearchMode mode) => mode switch
     {
         Engine.Search.SearchMode.Semantic => KbSearchMode.Semantic,
-        Engine.Search.SearchMode.FullText => KbSearchMode.Fulltext,
+        Engine.Search.SearchMode.Fulltext => KbSearchMode.Fulltext,
         Engine.Search.SearchMode.Title => KbSearchMode.Title,
         _ => KbSearchMode.Hybrid,
     };

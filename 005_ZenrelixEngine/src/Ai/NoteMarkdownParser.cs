@@ -2,9 +2,6 @@ using System.Text.RegularExpressions;
 
 namespace Zenrelix.Engine.Ai;
 
-/// <summary>Esito del parsing di una nota/documento redatto dall'AI.</summary>
-public sealed record AuthoredDraft(string Title, string Area, string Tipo, string Body);
-
 /// <summary>
 /// Parser che estrae UNA nota (titolo/area/tipo/body) dalla risposta grezza dell'AI.
 /// </summary>

@@ -8,14 +8,3 @@ public interface IDocumentSource
     /// </summary>
     IReadOnlyList<KbDocument> Load();
 }
-
-/// Classificazione di un PDF estratto durante la conversione.
-public enum PdfClass
-{
-    /// Testo ordinario.
-    Ok,
-    /// Pagine senza strato testuale (scansioni).
-    ImmagineNonCercabile,
-    /// Disegno o tavola tecnica.
-    DisegnoTavola
-}

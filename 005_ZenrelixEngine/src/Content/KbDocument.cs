@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace Zenrelix.Engine.Content;
 
-/// <summary>Kind of knowledge-base source file.</summary>
-public enum DocKind { Md, Pdf }
-
 /// <summary>
 /// In-memory document read from the local or public knowledge base.
 /// Markdown documents carry body text; PDFs carry extracted page text.

@@ -36,7 +36,7 @@ public static class ProxyPairing
     /// </summary>
     public static string? PdfSourceOf(KbDocument d)
     {
-        if (d.Kind != DocKind.Note) return null;
+        if (d.Kind != DocKind.Markdown) return null;
 
         var explicitSrc = Frontmatter.GetString(d.Frontmatter, PdfSourceKey);
         // An explicit `pdf-source` wins even if it doesn't match any PDF; `file-pdf` is then never
@@ -81,7 +81,7 @@ public static class ProxyPairing
         var suppressed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var d in docs)
         {
-            if (d.Kind != DocKind.Note) continue;
+            if (d.Kind != DocKind.Markdown) continue;
             var folder = FolderOf(d.RelativePath);
 
             // Nota ↔ PDF.
@@ -123,7 +123,7 @@ public static class ProxyPairing
 
         foreach (var d in docs)
         {
-            if (d.Kind != DocKind.Note) continue;
+            if (d.Kind != DocKind.Markdown) continue;
             var src = Frontmatter.GetString(d.Frontmatter, ImageSourceKey);
             if (string.IsNullOrWhiteSpace(src)) continue;
             if (imgByKey.TryGetValue((FolderOf(d.RelativePath), NormFile(src)), out var image))
@@ -149,7 +149,7 @@ public static class ProxyPairing
 
         foreach (var d in docs)
         {
-            if (d.Kind != DocKind.Note) continue;
+            if (d.Kind != DocKind.Markdown) continue;
             var src = PdfSourceOf(d);
             if (src is null) continue;
             if (pdfByKey.TryGetValue((FolderOf(d.RelativePath), src), out var pdf))
@@ -180,7 +180,7 @@ public static class ProxyPairing
 
         foreach (var d in docs)
         {
-            if (d.Kind != DocKind.Note) continue;
+            if (d.Kind != DocKind.Markdown) continue;
             var src = Frontmatter.GetString(d.Frontmatter, ImageSourceKey);
             if (string.IsNullOrWhiteSpace(src)) continue;
             if (imgByKey.TryGetValue((FolderOf(d.RelativePath), NormFile(src)), out var image))
@@ -209,7 +209,7 @@ public static class ProxyPairing
         var described = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var d in docs)
         {
-            if (d.Kind != DocKind.Note) continue;
+            if (d.Kind != DocKind.Markdown) continue;
             var src = Frontmatter.GetString(d.Frontmatter, ImageSourceKey);
             if (string.IsNullOrWhiteSpace(src)) continue;
 

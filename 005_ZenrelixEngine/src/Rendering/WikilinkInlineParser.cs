@@ -8,13 +8,6 @@ using Markdig.Syntax.Inlines;
 
 namespace Zenrelix.Engine.Rendering;
 
-/// <summary>Resolves a wikilink target (note name) to the target note's slug.</summary>
-public interface IWikilinkResolver
-{
-    /// <summary>Returns the slug for <paramref name="name"/>, or <c>null</c> when broken.</summary>
-    string? Resolve(string name);
-}
-
 /// <summary>
 /// Parses <c>[[Note name|label]]</c> wikilinks. Supports an optional
 /// <c>#Heading</c> anchor and a <c>|label</c> alias, mirroring the Obsidian syntax.

@@ -17,10 +17,10 @@ public partial class Search
     private ElementReference _searchEl;
 
     // The engine modes; descriptions are plain-Italian hints (no jargon).
-    private static readonly ModeOpt Best = new(SearchMode.Best, "Migliore", "Combina parole e significato — consigliata");
+    private static readonly ModeOpt Best = new(SearchMode.Hybrid, "Migliore", "Combina parole e significato — consigliata");
     private static readonly ModeOpt Meaning = new(SearchMode.Semantic, "Per significato", "Trova per senso, anche con parole diverse");
-    private static readonly ModeOpt Words = new(SearchMode.Lexical, "Parole esatte", "Cerca le parole come le scrivi");
-    private static readonly ModeOpt Titles = new(SearchMode.Titles, "Nei titoli", "Cerca solo nei titoli delle note");
+    private static readonly ModeOpt Words = new(SearchMode.Fulltext, "Parole esatte", "Cerca le parole come le scrivi");
+    private static readonly ModeOpt Titles = new(SearchMode.Title, "Nei titoli", "Cerca solo nei titoli delle note");
 
     /// <summary>
     /// Without semantic search only the word and title modes are offered; the razor falls back to

@@ -334,7 +334,7 @@
                 elements: { nodes: nodes, edges: (dto.edges || []).filter(e => ids.has(e.data.source) && ids.has(e.data.target)) },
                 style: graphStyle(),
                 layout: { name: 'preset' },
-                minZoom: 0.05, maxZoom: 4, wheelSensitivity: 0.3,
+                minZoom: 0.05, maxZoom: 2,
             });
             graphs[id] = g;
             if (focus) g.cy.getElementById(focus).addClass('focus');

@@ -39,7 +39,8 @@ public static class KbPackage
         var parts = rel.Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0) return true;
         // Il file di stato installato non fa parte dell'inventario.
-        if (string.Equals(parts[^1], StateFileName, StringComparison.OrdinalIgnoreCase)) return true;
+        if (string.Equals(parts[^1], StateFileName, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(parts[^1], KbStore.StateFileName, StringComparison.OrdinalIgnoreCase)) return true;
         return parts.Any(p => IgnoredSegments.Any(s => string.Equals(p, s, StringComparison.OrdinalIgnoreCase)));
     }
 

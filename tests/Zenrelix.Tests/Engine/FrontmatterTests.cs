@@ -1,0 +1,23 @@
+using Zenrelix.Engine.Content;
+
+namespace Zenrelix.Tests.Engine;
+
+public class FrontmatterTests
+{
+    [Fact]
+    public void Frontmatter_is_split_from_the_body_and_added_where_missing()
+    {
+        var (front, body) = Frontmatter.Parse("---\r\ntitle: A\r\ntag: solo\r\n---\r\nCorpo\r\n");
+        Assert.Equal(("A", "Corpo\n"), (front.GetString("title"), body));
+        Assert.Equal(["solo"], front.GetStringList("tag"));
+
+        var broken = Frontmatter.Parse("---\ntitle: [rotto\n---\nCorpo");
+        Assert.Equal((0, "Corpo"), (broken.Front.Count, broken.Body));
+        var unclosed = "---\ntitle: A\nCorpo";
+        Assert.Equal((0, unclosed), (Frontmatter.Parse(unclosed).Front.Count, Frontmatter.Parse(unclosed).Body));
+
+        Assert.Equal("---\ntitle: Titolo\narea: audio\ntipo: nota\n---\n\n# Titolo\ntesto",
+            MdFrontmatter.Ensure(@"impianti\audio\x.md", "# Titolo\ntesto"));
+        Assert.Equal("---\nx: [\n---\nT", MdFrontmatter.Ensure("a/x.md", "---\nx: [\n---\nT"));
+    }
+}

@@ -20,7 +20,7 @@ public interface IChatStore
     /// citationsJson may be null; role and content are passed through as given.
     /// </summary>
     void AppendMessage(string convId, string role, string content,
-        string? citationsJson);
+        string? citationsJson = null);
 
     // ── Retention ──
     void PurgeDeviceConversationsOlderThan(DateTime cutoffUtc);

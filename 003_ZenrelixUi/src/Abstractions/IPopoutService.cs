@@ -12,7 +12,7 @@ public interface IPopoutService
     /// left and top are nullable, so the window position is optional; page picks the page to open
     /// at.
     /// </summary>
-    void OpenAt(string slug, string title, int page, double? left, double? top);
+    void OpenAt(string slug, string title, int page, double? left = null, double? top = null);
     /// <summary>
     /// Takes screen coordinates and reports whether that point lies outside the main window.
     /// </summary>

@@ -126,7 +126,7 @@ public sealed class AuthoringSession : IAuthoringSession
         {
             var client = _llm.Create();
             var sink = new CitationCollector();
-            var tools = authoring.CreateSearchTool(withPreview: false, sink);
+            var tools = authoring.CreateSearchTool(includeManuals: false, sink);
             var messages = authoring.BuildProposalMessages(transcript).ToList();
             var options = new ChatOptions
             {
@@ -214,7 +214,7 @@ public sealed class AuthoringSession : IAuthoringSession
             var client = _llm.Create();
 
             var sink = new CitationCollector();
-            var kbTools = authoring.CreateSearchTool(withPreview: true, sink);
+            var kbTools = authoring.CreateSearchTool(includeManuals: true, sink);
 
             // The model may call this tool during streaming, possibly more than once. The callback
             // only copies the fields and sets flags. Markdown rendering is deferred to the

@@ -20,7 +20,7 @@ public sealed class ReaderState : IDisposable
 
     // Vista della tavola: lo stesso schema, viste diverse. Condivisa per sessione, niente stato
     // nell'URL (niente deep link).
-    public TavolaView TavolaView { get; private set; } = TavolaView.Grafico;
+    public TavolaView TavolaView { get; private set; } = TavolaView.Tavola;
 
     // True dopo che la tavola corrente ha riallineato la vista alle capacità dello schema aperto.
     public bool TavolaViewRestored { get; set; }
@@ -34,7 +34,7 @@ public sealed class ReaderState : IDisposable
 
     // Una pagina mostra i suoi due elementi: la nota (markdown) e il tracciato (pdf). Il selettore
     // TavolaView sceglie cosa far prevalere.
-    public bool ShowsArticle(ReaderTab t) => !t.IsPdf || (t.HasNote && TavolaView != TavolaView.Grafico);
+    public bool ShowsArticle(ReaderTab t) => !t.IsPdf || (t.HasNote && TavolaView != TavolaView.Tavola);
     /// <summary>
     /// With no note the drawing is always shown whatever the view; with a note it is hidden only in
     /// Descrizione.

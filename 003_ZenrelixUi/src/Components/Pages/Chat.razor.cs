@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Zenrelix.Engine.Ai;
 using Zenrelix.Ui.Abstractions;
-using Zenrelix.Ui.Components.Shared;
 using Zenrelix.Ui.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

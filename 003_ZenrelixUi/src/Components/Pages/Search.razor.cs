@@ -44,7 +44,7 @@ public partial class Search
     {
         // Remembered before navigating so the page can scroll back to this card on return.
         State.LastOpenedSlug = slug;
-        await Reader.OpenNoteAsync(slug, from: "search", fromLabel: "Cerca");
+        await Reader.OpenNoteAsync(slug, returnRoute: "search", returnLabel: "Cerca");
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)

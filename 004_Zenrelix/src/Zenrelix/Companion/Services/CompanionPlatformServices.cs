@@ -103,6 +103,6 @@ public sealed class NoAuthoringSession : IAuthoringSession
 {
     public bool Available => false;
     public bool IsBusy => false;
-    public Task StartFromChatAsync(IEnumerable<(bool fromUser, string text)> transcript) => Task.CompletedTask;
+    public Task StartFromChatAsync(IEnumerable<(bool User, string Text)> transcript) => Task.CompletedTask;
     public Task StartFromExistingAsync(NoteSource src) => Task.CompletedTask;
 }

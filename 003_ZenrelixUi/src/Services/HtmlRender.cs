@@ -49,7 +49,8 @@ public static partial class HtmlRender
         html = OpenTag().Replace(html, m => JsUrl().Replace(EventAttr().Replace(m.Value, ""), "#"));
 
         // Markdig's ids fold accents to ASCII and keep '_' and '.'; anchors are built with
-        // HeadingSlug, so the ids are rebuilt from the heading's text. Repeats get -1, -2, …
+        // HeadingSlug, so the ids are rebuilt from the heading's text (a slug holds only letters,
+        // digits and dashes: it needs no escaping). Repeats get -1, -2, …
         var used = new HashSet<string>(StringComparer.Ordinal);
         return Heading().Replace(html, m =>
         {
@@ -58,7 +59,7 @@ public static partial class HtmlRender
             var unique = id;
             for (var n = 1; !used.Add(unique); n++) unique = id + "-" + n;
             var l = m.Groups["l"].Value;
-            return $"<h{l} id=\"{WebUtility.HtmlEncode(unique)}\"{m.Groups["rest"].Value}>{m.Groups["text"].Value}</h{l}>";
+            return $"<h{l} id=\"{unique}\"{m.Groups["rest"].Value}>{m.Groups["text"].Value}</h{l}>";
         });
     }
 }

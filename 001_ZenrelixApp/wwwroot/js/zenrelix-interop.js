@@ -50,7 +50,10 @@
 
     // PDF.js: il viewer vuoto non apre il PDF dimostrativo; i documenti arrivano da openPdf.
     document.addEventListener('webviewerloaded', function (e) {
-        try { e.detail.source.PDFViewerApplicationOptions.set('defaultUrl', ''); } catch (x) { /* altro viewer */ }
+        try {
+            e.detail.source.PDFViewerApplicationOptions.set('disablePreferences', true);
+            e.detail.source.PDFViewerApplicationOptions.set('defaultUrl', '');
+        } catch (x) { /* altro viewer */ }
     });
 
     function mermaidRun(root) {
@@ -64,6 +67,16 @@
         if (window.mermaid) mermaid.initialize({ startOnLoad: false, securityLevel: 'loose', theme: dark ? 'dark' : 'default' });
     }
 
+    function headingSlug(text) {
+        let s = '';
+        for (const ch of text.trim()) {
+            const lower = ch.toLowerCase();
+            if (/[\p{L}\p{N}]/u.test(lower)) s += lower;
+            else if ((ch === ' ' || ch === '-' || ch === '_') && s.length > 0 && !s.endsWith('-')) s += '-';
+        }
+        return s.replace(/-+$/, '');
+    }
+
     // Dopo il render di una nota: diagrammi, scheda nuova in cima, ancora in vista.
     function postRender(article, anchor) {
         if (!article.dataset.zrShown) {
@@ -72,8 +85,8 @@
             if (scroller) scroller.scrollTop = 0;
         }
         if (anchor) {
-            let target = null;
-            try { target = article.querySelector('#' + CSS.escape(anchor)); } catch (x) { }
+            // L'ancora è l'id del titolo o il suo testo (wikilink [[Nota#Titolo]]): id come HeadingSlug.Make.
+            const target = article.querySelector('#' + CSS.escape(anchor)) || article.querySelector('#' + CSS.escape(headingSlug(anchor)));
             if (target) target.scrollIntoView({ block: 'start' });
         }
         return mermaidRun(article);

@@ -154,7 +154,8 @@ public sealed class CompanionServer
         _chatStore.PurgeDeviceConversationsOlderThan(DateTime.UtcNow.AddDays(-30));
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         _app = builder.Build();
-        _app.UseStaticFiles();
+        // Il viewer PDF.js (wwwroot/pdfjs) legge anche file senza tipo MIME noto (.properties, .bcmap, .pfb).
+        _app.UseStaticFiles(new StaticFileOptions { ServeUnknownFileTypes = true });
         _app.UseAntiforgery();
         // blazor.web.js servito dalle risorse incorporate nell'assembly.
         _app.MapGet("/_framework/blazor.web.js", () =>

@@ -18,14 +18,14 @@ public class MainLayout : LayoutComponentBase, IDisposable
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private EditLock Lock { get; set; } = default!;
     [Inject] private NavigationManager Nav { get; set; } = default!;
-    [Inject] private App.Services.UpdateService Updates { get; set; } = default!;
-    [Inject] private App.Services.WpfDialogService Dialogs { get; set; } = default!;
-    [Inject] private App.Services.KbManager Kb { get; set; } = default!;
+    [Inject] private Zenrelix.App.Services.UpdateService Updates { get; set; } = default!;
+    [Inject] private Zenrelix.App.Services.WpfDialogService Dialogs { get; set; } = default!;
+    [Inject] private Zenrelix.App.Services.KbManager Kb { get; set; } = default!;
     [Inject] private UiState Ui { get; set; } = default!;
     [Inject] private NavRouter Router { get; set; } = default!;
     [Inject] private ReaderState Reader { get; set; } = default!;
     [Inject] private ThemeState Theme { get; set; } = default!;
-    [Inject] private App.Services.KbLoader Loader { get; set; } = default!;
+    [Inject] private Zenrelix.App.Services.KbLoader Loader { get; set; } = default!;
 
     private DotNetObjectReference<NavRouter>? _routerRef;
     private UnlockDialog? _unlock;
@@ -82,7 +82,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
         // Ready takes precedence over the init route, so once a KB has loaded, visiting init
         // renders inside the full shell with the rail.
-        if (Loader.Status == App.Services.KbStatus.Ready)
+        if (Loader.Status == Zenrelix.App.Services.KbStatus.Ready)
         {
             builder.OpenElement(21, "div");
             // Both optional classes may be empty, leaving extra spaces in the class string, which
@@ -126,7 +126,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
             // falls through to the generic loader progress.
             switch (Loader.Status)
             {
-                case App.Services.KbStatus.DownloadingModel when Loader.Model.IsDownloading:
+                case Zenrelix.App.Services.KbStatus.DownloadingModel when Loader.Model.IsDownloading:
                     builder.OpenComponent<SplashProgress>(40);
                     builder.AddComponentParameter(41, "Phase", Loader.Model.Status);
                     // A zero percent is treated as unknown size and shows an indeterminate bar
@@ -135,8 +135,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
                     builder.AddComponentParameter(43, "Percent", Loader.Model.ProgressPercent);
                     builder.CloseComponent();
                     break;
-                case App.Services.KbStatus.DownloadingModel:
-                case App.Services.KbStatus.Loading:
+                case Zenrelix.App.Services.KbStatus.DownloadingModel:
+                case Zenrelix.App.Services.KbStatus.Loading:
                     builder.OpenComponent<SplashProgress>(44);
                     builder.AddComponentParameter(45, "Phase", PhaseLabel(progress));
                     builder.AddComponentParameter(46, "Determinate", progress.IsDeterminate);
@@ -147,12 +147,12 @@ public class MainLayout : LayoutComponentBase, IDisposable
                     builder.AddComponentParameter(49, "File", progress.CurrentFile);
                     // The first-run hint appears only while embeddings are being computed, not
                     // when an existing index is just loaded.
-                    builder.AddComponentParameter(50, "Hint", progress.Phase == App.Services.KbLoadPhase.Indexing && progress.Computing
+                    builder.AddComponentParameter(50, "Hint", progress.Phase == Zenrelix.App.Services.KbLoadPhase.Indexing && progress.Computing
                         ? "Prima apertura: preparo la ricerca semantica. Le prossime saranno immediate."
                         : null);
                     builder.CloseComponent();
                     break;
-                case App.Services.KbStatus.NeedsPackage:
+                case Zenrelix.App.Services.KbStatus.NeedsPackage:
                     builder.AddMarkupContent(51, "<p class=\"splash-msg\">Nessuna knowledge base installata.</p>");
                     // Importing or creating a KB requires the edit lock to be open; when locked,
                     // the single button asks for unlock, worded by whether a password already
@@ -195,7 +195,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
                         builder.CloseElement();
                     }
                     break;
-                case App.Services.KbStatus.Failed:
+                case Zenrelix.App.Services.KbStatus.Failed:
                     builder.OpenElement(71, "p");
                     builder.AddAttribute(72, "class", "splash-err");
                     builder.AddContent(73, Loader.Error);
@@ -275,11 +275,11 @@ public class MainLayout : LayoutComponentBase, IDisposable
     }
 
     // etichetta fase per il progresso durante l'avvio
-    private static string PhaseLabel(App.Services.KbLoadProgress p) => p.Phase switch
+    private static string PhaseLabel(Zenrelix.App.Services.KbLoadProgress p) => p.Phase switch
     {
-        App.Services.KbLoadPhase.Indexing => p.Computing ? "Indicizzo e calcolo gli embeddings…"
+        Zenrelix.App.Services.KbLoadPhase.Indexing => p.Computing ? "Indicizzo e calcolo gli embeddings…"
                                                          : "Carico l'indice…",
-        App.Services.KbLoadPhase.Building => "Costruisco gli indici di ricerca…",
+        Zenrelix.App.Services.KbLoadPhase.Building => "Costruisco gli indici di ricerca…",
         _ => "Preparo la knowledge base…",
     };
 

@@ -30,6 +30,9 @@ public sealed class AppConfig
 
     public WebSearchProvider WebSearch { get; set; }
 
+    /// <summary>Indirizzo del servizio di ricerca web; vuoto = quello del provider scelto.</summary>
+    public string? WebSearchBaseUrl { get; set; }
+
     public bool DarkTheme { get; set; }
 
     public bool CompanionEnabled { get; set; }

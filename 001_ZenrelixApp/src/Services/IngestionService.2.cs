@@ -59,14 +59,14 @@ public sealed class IngestionService
     /// KB is built, nothing is imported.
     /// </summary>
     public IReadOnlyList<PdfTriage> Triage(string sourceDir) =>
-        FolderKbBuilder.Triage(sourceDir, labelOverrides: null);
+        FolderKbBuilder.Triage(sourceDir, overrides: null);
 
     /// <summary>The read-only preview the wizard renders: the PDF triage plus
     /// every Markdown in the folder that is not a gen-proxy companion. Writes
     /// nothing.</summary>
     public IngestionPreview Preview(string sourceDir)
     {
-        var triage = FolderKbBuilder.Triage(sourceDir, labelOverrides: null);
+        var triage = FolderKbBuilder.Triage(sourceDir, overrides: null);
         var excluded = new List<string>();
         foreach (var doc in new FolderDocumentSource(sourceDir).Load())
         {
@@ -149,7 +149,7 @@ public sealed class IngestionService
         IReadOnlyList<PdfTriage> triage;
         // Triage failures are reported before any model is loaded, so nothing needs disposing
         // here.
-        try { triage = FolderKbBuilder.Triage(source, labelOverrides: null); }
+        try { triage = FolderKbBuilder.Triage(source, overrides: null); }
         catch (Exception ex) { return Fail(IngestionOutcome.Error, "Controllo dei documenti non riuscito: " + ex.Message); }
 
         // Decision-table overrides applied locally to the triage list the UI
@@ -226,8 +226,8 @@ public sealed class IngestionService
             // Task.Run keeps the embedding of every document off the caller's thread, which is the
             // UI in the wizard.
             result = await Task.Run(() => FolderKbBuilder.Build(
-                buildSource, outFile, kbId, kbName, zenrelixFormatVersion: 1, createdUtc: nowUtc,
-                docEmbedder: embedder, labelOverrides: req.Overrides));
+                buildSource, outFile, kbId, kbName, version: 1, createdUtc: nowUtc,
+                embedder: embedder, overrides: req.Overrides));
         }
         catch (Exception ex)
         {
@@ -265,7 +265,7 @@ public sealed class IngestionService
     }
 
     private static IngestionResult Fail(IngestionOutcome outcome, string message) =>
-        new(outcome, message, Array.Empty<PdfTriage>(), Array.Empty<ProxyTodo>(), 0, AiEnriched: false);
+        new(outcome, message, Array.Empty<PdfTriage>(), Array.Empty<ProxyTodo>(), 0, Enriched: false);
 
     /// <summary>The immediate parent folder name, or null when the relative
     /// path has no area (e.g. a file at the folder root).</summary>

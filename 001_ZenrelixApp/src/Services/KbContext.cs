@@ -169,7 +169,7 @@ public sealed class KbContext : IDisposable
                 .ToList();
             chat = new ChatService(semantic, slug =>
                 resolver.TryGet(slug, out var dd) ? dd.Title : null, manuals,
-                imageResolver: slug => imageByProxy.GetValueOrDefault(slug));
+                imageOf: slug => imageByProxy.GetValueOrDefault(slug));
         }
 
         var search = new SearchEngine(index, semantic, docs);
@@ -177,7 +177,7 @@ public sealed class KbContext : IDisposable
         // The semantic graph edges come from semEntries, which stays empty without a model, so
         // only link-based edges are built then.
         var graph = GraphBuilder.Build(docs, renderer, semEntries,
-            new GraphOptions(SemanticThreshold: 0.62, MaxNeighborsPerNote: 3, AddMocEdges: true));
+            new GraphOptions(SemanticThreshold: 0.62, SemanticTopK: 3));
         var imageProxyBySlug = ProxyPairing.ImageProxyBySlug(docs);
         var pdfByProxySlug = ProxyPairing.PdfByProxySlug(docs);
 

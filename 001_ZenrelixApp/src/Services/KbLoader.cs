@@ -1,4 +1,3 @@
-using Zenrelix.App.ViewModels;
 using Microsoft.Web.WebView2.Core;
 
 namespace Zenrelix.App.Services;

@@ -45,47 +45,7 @@ public partial class App : System.Windows.Application
     // Command-line arguments are parked on the config singleton for services to pick up once the
     // UI is live; they are not handled here.
     config.PendingArgs = e.Args;
-    builder.Services.AddSingleton(config);
-    builder.Services.AddSingleton<ChatStore>();
-    builder.Services.AddSingleton<WpfDialogService>();
-    builder.Services.AddSingleton<ModelService>();
-    builder.Services.AddSingleton<KbLoader>();
-    builder.Services.AddSingleton<ReaderState>();
-    builder.Services.AddSingleton<ThemeState>();
-    builder.Services.AddSingleton<NavRouter>();
-    builder.Services.AddSingleton<ChatSession>();
-    builder.Services.AddSingleton<KbImageIndex>();
-    builder.Services.AddSingleton<UiState>();
-    builder.Services.AddSingleton<SearchState>();
-    builder.Services.AddSingleton<KbManager>();
-    builder.Services.AddSingleton<IngestionService>();
-    builder.Services.AddSingleton<IKbBackend, LocalKbBackend>();
-    builder.Services.AddSingleton<IKbFileUrlProvider, DesktopFileUrlProvider>();
-    builder.Services.AddSingleton<IPopoutService, WpfPopoutService>();
-    builder.Services.AddSingleton<IShareService, WpfShareService>();
-    builder.Services.AddSingleton<IChatPdfRenderer, ChatPdfRenderer>();
-    builder.Services.AddSingleton<IChatExporter, DesktopChatExporter>();
-    builder.Services.AddSingleton<IThemeStore, AppConfigThemeStore>();
-    builder.Services.AddSingleton<IEditPasswordStore, AppConfigEditPasswordStore>();
-    builder.Services.AddSingleton<ILauncher, DesktopLauncher>();
-    builder.Services.AddSingleton<IKbDataLocation, KbLoaderDataLocation>();
-    builder.Services.AddSingleton<CompanionServer>();
-    builder.Services.AddSingleton<UpdateService>();
-    builder.Services.AddSingleton<LlmFactory>();
-    builder.Services.AddSingleton<Zenrelix.Engine.Ai.IWebSearch, WebSearchService>();
-    builder.Services.AddSingleton<EditLock>();
-    builder.Services.AddSingleton<TelemetryStore>();
-    builder.Services.AddSingleton<IChatBackend, LocalChatBackend>();
-    // These forwarding registrations resolve the interface to the concrete singleton already
-    // registered, so both names share one instance instead of creating a second store, factory or
-    // session.
-    builder.Services.AddSingleton<IChatStore>(sp => sp.GetRequiredService<ChatStore>());
-    builder.Services.AddSingleton<ILlmFactory>(sp => sp.GetRequiredService<LlmFactory>());
-    builder.Services.AddSingleton<IChatTelemetry>(sp => sp.GetRequiredService<TelemetryStore>());
-    builder.Services.AddSingleton<IChatDevice, DesktopChatDevice>();
-    builder.Services.AddSingleton<INoteDraftService, DesktopNoteDraftService>();
-    builder.Services.AddSingleton<AuthoringSession>();
-    builder.Services.AddSingleton<IAuthoringSession>(sp => sp.GetRequiredService<AuthoringSession>());
+    AppServices.Add(builder, config);
     // Services must be assigned before MainWindow is constructed, because its XAML binds the
     // BlazorWebView to this property.
     Services = builder.Build().Services;
@@ -128,5 +88,54 @@ public partial class App : System.Windows.Application
     // Thread non-background possono tenere vivo il processo dopo la chiusura della finestra: il cleanup sta nell'handler Closed
     // della finestra principale. Hard exit.
     Environment.Exit(e.ApplicationExitCode);
+  }
+}
+
+/// <summary>I servizi dell'app registrati nella DI, condivisi con gli host senza finestra (esempio companion, test).</summary>
+public static class AppServices
+{
+  public static void Add(HostApplicationBuilder builder, AppConfig config)
+  {
+    builder.Services.AddSingleton(config);
+    builder.Services.AddSingleton<ChatStore>();
+    builder.Services.AddSingleton<WpfDialogService>();
+    builder.Services.AddSingleton<ModelService>();
+    builder.Services.AddSingleton<KbLoader>();
+    builder.Services.AddSingleton<ReaderState>();
+    builder.Services.AddSingleton<ThemeState>();
+    builder.Services.AddSingleton<NavRouter>();
+    builder.Services.AddSingleton<ChatSession>();
+    builder.Services.AddSingleton<KbImageIndex>();
+    builder.Services.AddSingleton<UiState>();
+    builder.Services.AddSingleton<SearchState>();
+    builder.Services.AddSingleton<KbManager>();
+    builder.Services.AddSingleton<IngestionService>();
+    builder.Services.AddSingleton<IKbBackend, LocalKbBackend>();
+    builder.Services.AddSingleton<IKbFileUrlProvider, DesktopFileUrlProvider>();
+    builder.Services.AddSingleton<IPopoutService, WpfPopoutService>();
+    builder.Services.AddSingleton<IShareService, WpfShareService>();
+    builder.Services.AddSingleton<IChatPdfRenderer, ChatPdfRenderer>();
+    builder.Services.AddSingleton<IChatExporter, DesktopChatExporter>();
+    builder.Services.AddSingleton<IThemeStore, AppConfigThemeStore>();
+    builder.Services.AddSingleton<IEditPasswordStore, AppConfigEditPasswordStore>();
+    builder.Services.AddSingleton<ILauncher, DesktopLauncher>();
+    builder.Services.AddSingleton<IKbDataLocation, KbLoaderDataLocation>();
+    builder.Services.AddSingleton<CompanionServer>();
+    builder.Services.AddSingleton<UpdateService>();
+    builder.Services.AddSingleton<LlmFactory>();
+    builder.Services.AddSingleton<Zenrelix.Engine.Ai.IWebSearch, WebSearchService>();
+    builder.Services.AddSingleton<EditLock>();
+    builder.Services.AddSingleton<TelemetryStore>();
+    builder.Services.AddSingleton<IChatBackend, LocalChatBackend>();
+    // These forwarding registrations resolve the interface to the concrete singleton already
+    // registered, so both names share one instance instead of creating a second store, factory or
+    // session.
+    builder.Services.AddSingleton<IChatStore>(sp => sp.GetRequiredService<ChatStore>());
+    builder.Services.AddSingleton<ILlmFactory>(sp => sp.GetRequiredService<LlmFactory>());
+    builder.Services.AddSingleton<IChatTelemetry>(sp => sp.GetRequiredService<TelemetryStore>());
+    builder.Services.AddSingleton<IChatDevice, DesktopChatDevice>();
+    builder.Services.AddSingleton<INoteDraftService, DesktopNoteDraftService>();
+    builder.Services.AddSingleton<AuthoringSession>();
+    builder.Services.AddSingleton<IAuthoringSession>(sp => sp.GetRequiredService<AuthoringSession>());
   }
 }

@@ -112,7 +112,8 @@ public static partial class ChatCompletions
 
         // A request for a note proposal (fenced ````markdown) is about the conversation before it.
         var proposal = user.Contains("````markdown");
-        var topic = Topic(proposal ? msgs.FirstOrDefault(m => m.Role == "user")?.Text ?? "" : user);
+        var asked = proposal ? msgs.FirstOrDefault(m => m.Role == "user")?.Text ?? "" : user;
+        var topic = Topic(asked);
         string[] plan = tools.ContainsKey("write_document") ? ["search_kb", "write_document"]
             : ManualsAsked().IsMatch(user) ? ["list_manuals"]
             : system.Contains("hai anche `search_web`") ? ["search_kb", "search_web"]
@@ -147,7 +148,7 @@ public static partial class ChatCompletions
         {
             // Note proposal or document written in the chat: the conversation's answers and the KB hits.
             var answers = msgs.Where(m => m.Role == "assistant" && m.Text.Length > 0).Select(m => Citation().Replace(m.Text, ""));
-            var doc = Document("", user, topic, Hits(results["search_kb"]), proposal ? answers : []);
+            var doc = Document("", asked, topic, Hits(results["search_kb"]), proposal ? answers : []);
             var block = $"````markdown\n---\ntitle: {doc["title"]}\narea: {doc["area"]}\ntipo: {doc["tipo"]}\n---\n{doc["body"]}\n````";
             return (proposal ? block : block + "\n\nPuoi salvarlo nella knowledge base col pulsante \"Salva nella KB\".", null);
         }

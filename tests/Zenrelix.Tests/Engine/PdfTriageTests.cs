@@ -9,7 +9,7 @@ namespace Zenrelix.Tests.Engine;
 
 public class PdfTriageTests
 {
-    private static void WritePdf(string root, string rel, string? text)
+    internal static void WritePdf(string root, string rel, string? text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, rel))!);
         var builder = new PdfDocumentBuilder();

@@ -7,7 +7,7 @@ namespace Zenrelix.Tests.App;
 [Collection(AppHome.Name)]
 public class KbManagerTests
 {
-    private static string Package(string kbId, params (string Rel, string Text)[] files)
+    internal static string Package(string kbId, params (string Rel, string Text)[] files)
     {
         var pkg = Path.Combine(KbFolder.Make(), kbId + ".khkbpkg");
         KbPackage.CreateFull(KbFolder.Make(files), pkg, kbId, "Impianti", 1, "2026-01-01T00:00:00Z");

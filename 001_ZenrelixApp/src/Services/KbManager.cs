@@ -212,7 +212,7 @@ public sealed class KbManager
         var first = s.IndexOf('/');
         if (first >= 0) s = s[..first];
         foreach (var ch in Path.GetInvalidFileNameChars()) s = s.Replace(ch, '-');
-        return s.Trim();
+        return s.Trim().Trim('.');
     }
 
     private static string Slugify(string s)

@@ -46,4 +46,28 @@ public class LocalNotesTests
         Assert.Equal(["caldaia", "impianti/caldaia"], loader.Kb!.Documents.Select(d => d.Slug).Order());
         loader.Dispose();
     }
+
+    [Fact]
+    public async Task Notes_stay_inside_the_data_folder_never_overwrite_and_need_a_loaded_kb()
+    {
+        var config = AppHome.Fresh();
+        var data = config.DataDir = Path.Combine(KbFolder.Make(), "kb");
+        var (loader, kb) = AppHome.Services(config);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => kb.RegenerateManualsIndexAsync());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => kb.ExportLocalNotesAsync(Path.Combine(data, "x.khkbpkg"), "x"));
+
+        Assert.Equal("Salvato: a/nota.md", await kb.SaveNoteAsync(" Nota ", "a/../b", null, "uno"));
+        Assert.Equal("Salvato: a/nota-2.md", await kb.UpdateNoteAsync("non-esiste", "Nota", "a", null, "due"));
+        Assert.Equal("Salvato: documento.md", await kb.SaveNoteAsync("", "..", null, "tre"));
+        Assert.Equal(["a/nota-2.md", "a/nota.md", "documento.md"],
+            Directory.GetFiles(Path.GetDirectoryName(data)!, "*.md", SearchOption.AllDirectories)
+                .Select(f => Path.GetRelativePath(data, f).Replace('\\', '/')).Order());
+        Assert.False(await kb.DeleteNoteAsync("manca"));
+
+        var empty = KbFolder.Make(("manuali/guida.pdf", "%PDF-1.4"));
+        config.DataDir = empty;
+        await kb.ReindexAsync();
+        Assert.Equal("Nessuna nota locale da esportare.", await kb.ExportLocalNotesAsync(Path.Combine(empty, "x.khkbpkg"), "x"));
+        loader.Dispose();
+    }
 }

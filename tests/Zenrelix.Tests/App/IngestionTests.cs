@@ -53,4 +53,25 @@ public class IngestionTests
         Assert.Empty(Directory.EnumerateFiles(Path.GetTempPath(), "zenrelix-ingest-*.khkbpkg"));
         loader.Dispose();
     }
+
+    [Fact]
+    public async Task Import_is_refused_for_a_missing_folder_without_a_model_and_for_a_folder_with_no_documents()
+    {
+        var config = AppHome.Fresh();
+        config.DataDir = KbFolder.Make();
+        var (ingestion, loader, _) = Service(config);
+        var notes = KbFolder.Make(("nota.md", "# Nota\n"));
+
+        Assert.Equal(IngestionOutcome.Error, (await ingestion.ImportAsync(new IngestionRequest(notes + "-manca"))).Outcome);
+        Assert.False(ingestion.ModelReady);
+        var noModel = await ingestion.ImportAsync(new IngestionRequest(notes));
+        Assert.Equal((IngestionOutcome.PreconditionModelMissing, false), (noModel.Outcome, noModel.Success));
+
+        StubModel.Write(Path.Combine(AppConfig.LocalDir, "model"));
+        Assert.Equal(Path.Combine(AppConfig.LocalDir, "model"), ingestion.ResolvedModelDir());
+        var empty = await ingestion.ImportAsync(new IngestionRequest(KbFolder.Make(("leggimi.txt", "no"))));
+        Assert.Equal(("La cartella non contiene documenti da aggiungere.", IngestionOutcome.NoDocuments), (empty.Message, empty.Outcome));
+        Assert.Empty(Directory.GetFiles(config.DataDir));
+        Assert.Equal(KbStatus.Idle, loader.Status);
+    }
 }

@@ -41,4 +41,19 @@ public class KbLoadTests
         Assert.Null(loader.Kb);
         loader.Dispose();
     }
+
+    [Fact]
+    public async Task A_load_that_fails_reports_the_cause_and_the_default_folder_is_the_local_kb()
+    {
+        var config = AppHome.Fresh();
+        var (loader, _) = AppHome.Services(config);
+        Assert.Equal(Path.Combine(AppConfig.LocalDir, "kb"), loader.DataDir);
+        config.DataDir = Path.Combine(KbFolder.Make(("file", "x")), "file");
+
+        await loader.ReloadAsync();
+        Assert.Equal(KbStatus.Failed, loader.Status);
+        Assert.NotNull(loader.Error);
+        Assert.Null(loader.Kb);
+        Assert.Equal("Manifest modello non disponibile.", loader.Model.Status);
+    }
 }

@@ -24,7 +24,8 @@ public class AppConfigTests
         Assert.Empty(back.PendingArgs);
 
         File.WriteAllText(Local("config.json"), "{ rotto");
-        Assert.Equal((null, 8080, "deepseek-v4-flash"), (AppConfig.Load().DataDir, AppConfig.Load().CompanionPort, AppConfig.Load().DeepSeekModel));
+        var broken = AppConfig.Load();
+        Assert.Equal((null, 8080, "deepseek-v4-flash"), (broken.DataDir, broken.CompanionPort, broken.DeepSeekModel));
     }
 
     [Fact]
@@ -44,7 +45,8 @@ public class AppConfigTests
         Assert.False(Directory.Exists(Path.Combine(legacy, "model")));
         Assert.Equal("cache", File.ReadAllText(Local("index-cache.sqlite")));
         File.Delete(Path.Combine(legacy, "config.json"));
-        Assert.Equal((Path.Combine(legacy, "kb"), 7000), (AppConfig.Load().DataDir, AppConfig.Load().CompanionPort));
+        var saved = AppConfig.Load();   // now from the new folder
+        Assert.Equal((Path.Combine(legacy, "kb"), 7000), (saved.DataDir, saved.CompanionPort));
     }
 
     [Fact]

@@ -61,10 +61,7 @@ public sealed class ChatApp : IAsyncLifetime
     }
 }
 
-[CollectionDefinition("LocalAppData", DisableParallelization = true)]
-public sealed class LocalAppDataCollection;
-
-[Collection("LocalAppData")]
+[Collection(Zenrelix.Tests.App.AppHome.Name)]
 public class ChatJobTests(ChatApp app) : IClassFixture<ChatApp>
 {
     private async Task<ChatTurn> AskAsync(string question, bool web = false)

@@ -29,7 +29,9 @@ public sealed class LocalKbBackend : IKbBackend
     private static string ResolveVersion()
     {
         var asm = typeof(LocalKbBackend).Assembly;
-        var info = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
+        // ProductVersion è l'AssemblyInformationalVersion, letta senza caricare gli altri attributi dell'assembly (tipi WPF,
+        // assenti fuori da Windows).
+        var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(asm.Location).ProductVersion
                    ?? asm.GetName().Version?.ToString() ?? "?";
         // For example, "1.4.2+abc123" becomes "1.4.2"; a string without '+' is returned whole, and
         // "?" is used when neither the attribute nor the assembly version exists.

@@ -1,0 +1,85 @@
+using Microsoft.Extensions.DependencyInjection;
+using Zenrelix.App.Services;
+using Zenrelix.Companion;
+using Zenrelix.Stubs.Model;
+using Zenrelix.Ui.Abstractions;
+using Zenrelix.Ui.Services;
+
+namespace Zenrelix.Tests.Companion;
+
+/// <summary>
+/// Tests that run the desktop services as App.OnStartup joins them. %LOCALAPPDATA% (XDG_DATA_HOME on Linux) is
+/// the process's, so these run alone, one after the other, with it pointed at a temp folder.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class DesktopCollection : ICollectionFixture<DesktopHome>
+{
+    public const string Name = "desktop-services";
+}
+
+/// <summary>The app's LocalDir in a temp folder, with the stand-in model where ModelService looks for it.</summary>
+public sealed class DesktopHome : IDisposable
+{
+    private readonly string? _old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string _root = Directory.CreateTempSubdirectory("zx-home").FullName;
+
+    public DesktopHome()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
+        StubModel.Write(Path.Combine(AppConfig.LocalDir, "model"));
+        // As App's constructor does before anything else (UpdateService needs it).
+        Velopack.VelopackApp.Build().Run();
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _old);
+        try { Directory.Delete(_root, true); } catch { }
+    }
+}
+
+internal static class DesktopServices
+{
+    /// <summary>The registrations of App.OnStartup (less the WPF BlazorWebView), the KB read from <paramref name="kbDir"/>.</summary>
+    public static IServiceCollection AddDesktop(this IServiceCollection s, string kbDir, AppConfig? config = null)
+    {
+        config ??= new AppConfig { CompanionBindAll = false };
+        config.PendingArgs = ["--kb", kbDir];
+        s.AddSingleton(config);
+        foreach (var t in new[] { typeof(ChatStore), typeof(WpfDialogService), typeof(ModelService), typeof(KbLoader),
+                     typeof(ReaderState), typeof(ThemeState), typeof(NavRouter), typeof(ChatSession), typeof(KbImageIndex),
+                     typeof(UiState), typeof(SearchState), typeof(KbManager), typeof(IngestionService), typeof(CompanionServer),
+                     typeof(UpdateService), typeof(LlmFactory), typeof(EditLock), typeof(TelemetryStore), typeof(AuthoringSession) })
+            s.AddSingleton(t);
+        s.AddSingleton<IKbBackend, LocalKbBackend>().AddSingleton<IKbFileUrlProvider, DesktopFileUrlProvider>()
+         .AddSingleton<IPopoutService, WpfPopoutService>().AddSingleton<IShareService, WpfShareService>()
+         .AddSingleton<IChatPdfRenderer, ChatPdfRenderer>().AddSingleton<IChatExporter, DesktopChatExporter>()
+         .AddSingleton<IThemeStore, AppConfigThemeStore>().AddSingleton<IEditPasswordStore, AppConfigEditPasswordStore>()
+         .AddSingleton<ILauncher, DesktopLauncher>().AddSingleton<IKbDataLocation, KbLoaderDataLocation>()
+         .AddSingleton<Zenrelix.Engine.Ai.IWebSearch, WebSearchService>().AddSingleton<IChatBackend, LocalChatBackend>()
+         .AddSingleton<IChatStore>(sp => sp.GetRequiredService<ChatStore>())
+         .AddSingleton<ILlmFactory>(sp => sp.GetRequiredService<LlmFactory>())
+         .AddSingleton<IChatTelemetry>(sp => sp.GetRequiredService<TelemetryStore>())
+         .AddSingleton<IChatDevice, DesktopChatDevice>().AddSingleton<INoteDraftService, DesktopNoteDraftService>()
+         .AddSingleton<IAuthoringSession>(sp => sp.GetRequiredService<AuthoringSession>());
+        return s;
+    }
+
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        try { return ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; } finally { probe.Stop(); }
+    }
+
+    /// <summary>A KB of two linked notes, a PNG (bytes 0..99) and a file the companion must not serve.</summary>
+    public static string MakeKb()
+    {
+        var dir = KbFolder.Make(
+            ("caldaia.md", "---\ntitle: Manutenzione caldaia\narea: impianti\n---\n# Manutenzione caldaia\n\nPressione sotto 3 bar; vedi [[giardino]]."),
+            ("giardino.md", "# Cura del giardino\n\nIl prato va annaffiato ogni sera."),
+            ("secret.txt", "non servire"));
+        File.WriteAllBytes(Path.Combine(dir, "foto.png"), Enumerable.Range(0, 100).Select(i => (byte)i).ToArray());
+        return dir;
+    }
+}

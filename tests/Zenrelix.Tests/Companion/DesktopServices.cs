@@ -20,12 +20,14 @@ public sealed class DesktopCollection : ICollectionFixture<DesktopHome>
 /// <summary>The app's LocalDir in a temp folder, with the stand-in model where ModelService looks for it.</summary>
 public sealed class DesktopHome : IDisposable
 {
-    private readonly string? _old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    // LOCALAPPDATA also keeps the companion's ASP.NET Core data-protection keys in the temp folder.
+    private static readonly string[] Vars = ["XDG_DATA_HOME", "LOCALAPPDATA"];
+    private readonly string?[] _old = Vars.Select(Environment.GetEnvironmentVariable).ToArray();
     private readonly string _root = Directory.CreateTempSubdirectory("zx-home").FullName;
 
     public DesktopHome()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
+        foreach (var v in Vars) Environment.SetEnvironmentVariable(v, _root);
         StubModel.Write(Path.Combine(AppConfig.LocalDir, "model"));
         // As App's constructor does before anything else (UpdateService needs it).
         Velopack.VelopackApp.Build().Run();
@@ -33,7 +35,7 @@ public sealed class DesktopHome : IDisposable
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _old);
+        for (var i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], _old[i]);
         try { Directory.Delete(_root, true); } catch { }
     }
 }

@@ -1,9 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Zenrelix.App;
 using Zenrelix.App.Services;
-using Zenrelix.Companion;
 using Zenrelix.Stubs.Model;
-using Zenrelix.Ui.Abstractions;
-using Zenrelix.Ui.Services;
 
 namespace Zenrelix.Tests.Companion;
 
@@ -42,28 +41,15 @@ public sealed class DesktopHome : IDisposable
 
 internal static class DesktopServices
 {
-    /// <summary>The registrations of App.OnStartup (less the WPF BlazorWebView), the KB read from <paramref name="kbDir"/>.</summary>
-    public static IServiceCollection AddDesktop(this IServiceCollection s, string kbDir, AppConfig? config = null)
+    /// <summary>The app's services as App.OnStartup registers them (AppServices), the KB read from <paramref name="kbDir"/>.</summary>
+    public static IServiceCollection AddDesktop(this IServiceCollection s, string kbDir)
     {
-        config ??= new AppConfig { CompanionBindAll = false };
-        config.PendingArgs = ["--kb", kbDir];
-        s.AddSingleton(config);
-        foreach (var t in new[] { typeof(ChatStore), typeof(WpfDialogService), typeof(ModelService), typeof(KbLoader),
-                     typeof(ReaderState), typeof(ThemeState), typeof(NavRouter), typeof(ChatSession), typeof(KbImageIndex),
-                     typeof(UiState), typeof(SearchState), typeof(KbManager), typeof(IngestionService), typeof(CompanionServer),
-                     typeof(UpdateService), typeof(LlmFactory), typeof(EditLock), typeof(TelemetryStore), typeof(AuthoringSession) })
-            s.AddSingleton(t);
-        s.AddSingleton<IKbBackend, LocalKbBackend>().AddSingleton<IKbFileUrlProvider, DesktopFileUrlProvider>()
-         .AddSingleton<IPopoutService, WpfPopoutService>().AddSingleton<IShareService, WpfShareService>()
-         .AddSingleton<IChatPdfRenderer, ChatPdfRenderer>().AddSingleton<IChatExporter, DesktopChatExporter>()
-         .AddSingleton<IThemeStore, AppConfigThemeStore>().AddSingleton<IEditPasswordStore, AppConfigEditPasswordStore>()
-         .AddSingleton<ILauncher, DesktopLauncher>().AddSingleton<IKbDataLocation, KbLoaderDataLocation>()
-         .AddSingleton<Zenrelix.Engine.Ai.IWebSearch, WebSearchService>().AddSingleton<IChatBackend, LocalChatBackend>()
-         .AddSingleton<IChatStore>(sp => sp.GetRequiredService<ChatStore>())
-         .AddSingleton<ILlmFactory>(sp => sp.GetRequiredService<LlmFactory>())
-         .AddSingleton<IChatTelemetry>(sp => sp.GetRequiredService<TelemetryStore>())
-         .AddSingleton<IChatDevice, DesktopChatDevice>().AddSingleton<INoteDraftService, DesktopNoteDraftService>()
-         .AddSingleton<IAuthoringSession>(sp => sp.GetRequiredService<AuthoringSession>());
+        // The companion on loopback only (the settings' "LAN" box off).
+        var config = new AppConfig { CompanionBindAll = false, PendingArgs = ["--kb", kbDir] };
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
+        var hosting = builder.Services.Count;
+        AppServices.Add(builder, config);
+        foreach (var d in builder.Services.Skip(hosting)) s.Add(d);
         return s;
     }
 

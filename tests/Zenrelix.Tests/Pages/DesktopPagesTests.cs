@@ -108,9 +108,7 @@ public sealed class DesktopPagesTests : IDisposable
         cut.WaitForAssertion(() => Assert.Contains("Reindicizzazione completata.", cut.Markup));
 
         var port = DesktopServices.FreePort();
-        var checks = cut.FindAll("input[type=checkbox]");
-        checks[0].Change(true);
-        cut.FindAll("input[type=checkbox]")[1].Change(false);
+        cut.FindAll("input[type=checkbox]")[0].Change(true);
         cut.Find("input[type=number]").Change(port.ToString());
         await Button(cut, "Applica").ClickAsync(new MouseEventArgs());
         var companion = S<CompanionServer>();

@@ -1,5 +1,5 @@
 // Stand-in for the web-search services that WebSearchService calls: Tavily's search API (POST /search, JSON,
-// key as "Authorization: Bearer" or "api_key") and DuckDuckGo's HTML endpoint (/html/?q=, GET or form POST).
+// key as "Authorization: Bearer") and DuckDuckGo's HTML endpoint (GET /html/?q=).
 // Results are built from the query; each links to a page on this server (/web/{n}?q=) that shows it.
 using System.Net;
 using System.Text;
@@ -16,7 +16,7 @@ public static class WebSearch
         app.MapPost("/search", async ctx =>
         {
             var req = (await JsonNode.ParseAsync(ctx.Request.Body))?.AsObject() ?? [];
-            var key = (string?)req["api_key"] ?? ctx.Request.Headers.Authorization.ToString().Replace("Bearer ", "");
+            var key = ctx.Request.Headers.Authorization.ToString().Replace("Bearer ", "");
             if (string.IsNullOrWhiteSpace(key))
             {
                 ctx.Response.StatusCode = 401;
@@ -32,10 +32,9 @@ public static class WebSearch
                 response_time = 0.01,
             });
         });
-        app.MapMethods("/html", ["GET", "POST"], async ctx =>
+        app.MapGet("/html", async ctx =>
         {
             var q = ctx.Request.Query["q"].ToString();
-            if (q.Length == 0 && ctx.Request.HasFormContentType) q = (await ctx.Request.ReadFormAsync())["q"].ToString();
             var html = new StringBuilder("<!DOCTYPE html><html><head><title>")
                 .Append(WebUtility.HtmlEncode(q)).Append(" at DuckDuckGo</title></head><body><div id=\"links\" class=\"results\">\n");
             foreach (var r in Build(ctx, q, 10))

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Zenrelix.App.Services;
@@ -48,10 +47,7 @@ public sealed class ModelFeed : IDisposable
 
     public ModelFeed(params (string Name, byte[] Bytes, string Sha)[] files)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Companion.DesktopServices.FreePort();
         Url = $"http://127.0.0.1:{port}/feed/";
         _http.Prefixes.Add(Url);
         _files["model-manifest.json"] = JsonSerializer.SerializeToUtf8Bytes(new

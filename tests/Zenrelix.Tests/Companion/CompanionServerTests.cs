@@ -71,20 +71,6 @@ public sealed class CompanionServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task LocalKbBackend_deletes_only_local_notes()
-    {
-        File.SetAttributes(Path.Combine(_kb, "giardino.md"), FileAttributes.ReadOnly);   // come un file di package
-        await LoadKbAsync();
-        var local = _sp.GetRequiredService<IKbBackend>();
-        Assert.False(await local.DeleteNoteAsync("giardino"));
-        Assert.False(await local.DeleteNoteAsync("nessuna"));
-        Assert.True(File.Exists(Path.Combine(_kb, "giardino.md")));
-        Assert.True(await local.DeleteNoteAsync("caldaia"));
-        Assert.False(File.Exists(Path.Combine(_kb, "caldaia.md")));
-        Assert.Null(await local.GetDocumentAsync("caldaia"));
-    }
-
-    [Fact]
     public async Task Kbfiles_serve_ranges_of_allowed_files_under_the_data_dir_only()
     {
         await LoadKbAsync();

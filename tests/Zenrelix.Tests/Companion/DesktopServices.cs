@@ -45,7 +45,7 @@ internal static class DesktopServices
     public static IServiceCollection AddDesktop(this IServiceCollection s, string kbDir)
     {
         // The companion on loopback only (the settings' "LAN" box off).
-        var config = new AppConfig { CompanionBindAll = false, PendingArgs = ["--kb", kbDir] };
+        var config = new AppConfig { CompanionBindAll = false, ModelFeedUrl = "http://127.0.0.1:9/", PendingArgs = ["--kb", kbDir] };
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
         var hosting = builder.Services.Count;
         AppServices.Add(builder, config);

@@ -134,7 +134,7 @@ public sealed class LocalKbBackend : IKbBackend
     private static KbNavNode Map(KNavNode n) => new(n.Label, n.Slug, n.Children.Select(Map).ToList());
 
     /// <summary>
-    /// Any unlisted mode falls back to Auto.
+    /// Any unlisted mode falls back to Hybrid.
     /// </summary>
     private static SearchMode Map(KbSearchMode m) => m switch
     {

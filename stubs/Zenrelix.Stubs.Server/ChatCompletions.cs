@@ -106,6 +106,7 @@ public static partial class ChatCompletions
             .ToDictionary(c => (string)c!["id"]!, c => (string)c!["function"]!["name"]!);
         var results = turn.Where(m => m.Role == "tool" && m.ToolCallId is not null && names.ContainsKey(m.ToolCallId))
             .ToLookup(m => names[m.ToolCallId!], m => m.Text);
+        var kb = Hits(results["search_kb"]);
 
         if (tools.Count == 0 && system.Contains("tags:") && user.Contains("Contenuto:"))
             return (Frontmatter(user), null);
@@ -124,7 +125,7 @@ public static partial class ChatCompletions
             var args = new JsonObject();
             var props = (tools[next]?["properties"] as JsonObject)?.Select(p => p.Key).ToList() ?? [];
             if (next == "write_document")
-                foreach (var (k, v) in Document(system, user, topic, Hits(results["search_kb"])))
+                foreach (var (k, v) in Document(system, user, topic, kb))
                     args[props.FirstOrDefault(p => p == k) ?? k] = v;
             else if (props.Count > 0)
                 args[props[0]] = proposal || tools.ContainsKey("write_document") ? topic : user;
@@ -137,10 +138,10 @@ public static partial class ChatCompletions
 
         if (results.Contains("write_document"))
         {
-            var doc = Document(system, user, topic, Hits(results["search_kb"]));
+            var doc = Document(system, user, topic, kb);
             return ((system.Contains("DOCUMENTO CORRENTE") ? $"Ho aggiunto la sezione «{Capitalize(topic)}» alla nota «{doc["title"]}»"
                     : $"Ho scritto la nota «{doc["title"]}» nel pannello a fianco") +
-                    (Hits(results["search_kb"]) is [var first, ..] ? $", partendo da «{first.Title}» della knowledge base." : "."), null);
+                    (kb is [var first, ..] ? $", partendo da «{first.Title}» della knowledge base." : "."), null);
         }
         if (results.Contains("list_manuals"))
             return ("Ecco i manuali presenti nella knowledge base:\n\n" + results["list_manuals"].First(), null);
@@ -148,7 +149,7 @@ public static partial class ChatCompletions
         {
             // Note proposal or document written in the chat: the conversation's answers and the KB hits.
             var answers = msgs.Where(m => m.Role == "assistant" && m.Text.Length > 0).Select(m => Citation().Replace(m.Text, ""));
-            var doc = Document("", asked, topic, Hits(results["search_kb"]), proposal ? answers : []);
+            var doc = Document("", asked, topic, kb, proposal ? answers : []);
             var block = $"````markdown\n---\ntitle: {doc["title"]}\narea: {doc["area"]}\ntipo: {doc["tipo"]}\n---\n{doc["body"]}\n````";
             return (proposal ? block : block + "\n\nPuoi salvarlo nella knowledge base col pulsante \"Salva nella KB\".", null);
         }
@@ -156,7 +157,6 @@ public static partial class ChatCompletions
             return ($"Nessuna fonte consultata per «{topic}»: non ho strumenti di ricerca in questa conversazione.", null);
 
         var sb = new StringBuilder();
-        var kb = Hits(results["search_kb"]);
         if (kb.Count == 0) sb.Append($"Non ho trovato nulla di pertinente nella knowledge base su «{topic}».\n");
         else sb.Append("Ecco cosa riporta la knowledge base:\n\n");
         var photo = false;

@@ -115,7 +115,7 @@ public static partial class ChatCompletions
         var proposal = user.Contains("````markdown");
         var asked = proposal ? msgs.FirstOrDefault(m => m.Role == "user")?.Text ?? "" : user;
         var topic = Topic(asked);
-        string[] plan = tools.ContainsKey("write_document") ? ["search_kb", "write_document"]
+        string[] plan = tools.ContainsKey("write_document") ? [ManualsAsked().IsMatch(user) ? "list_manuals" : "search_kb", "write_document"]
             : ManualsAsked().IsMatch(user) ? ["list_manuals"]
             : system.Contains("hai anche `search_web`") ? ["search_kb", "search_web"]
             : ["search_kb"];
@@ -125,7 +125,7 @@ public static partial class ChatCompletions
             var args = new JsonObject();
             var props = (tools[next]?["properties"] as JsonObject)?.Select(p => p.Key).ToList() ?? [];
             if (next == "write_document")
-                foreach (var (k, v) in Document(system, user, topic, kb))
+                foreach (var (k, v) in Document(system, user, topic, kb, results["list_manuals"]))
                     args[props.FirstOrDefault(p => p == k) ?? k] = v;
             else if (props.Count > 0)
                 args[props[0]] = proposal || tools.ContainsKey("write_document") ? topic : user;

@@ -268,7 +268,7 @@ public sealed class AuthoringSession : IAuthoringSession
             {
                 ModelId = _llm.Model,
                 MaxOutputTokens = _llm.MaxOutputTokens,
-                Tools = new List<AITool> { writeTool, kbTools },
+                Tools = new List<AITool> { writeTool, kbTools, authoring.CreateManualsTool() },
             };
 
             _cts = new CancellationTokenSource();

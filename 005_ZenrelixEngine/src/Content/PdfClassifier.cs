@@ -70,9 +70,11 @@ public static class PdfClassifier
             return o;
         }
 
-        // The isTavola argument is never read here, so without an override a drawing is classed Ok
-        // or ImmagineNonCercabile by text presence alone; DisegnoTavola only comes from an
-        // override.
+        if (isTavola)
+        {
+            return PdfClass.DisegnoTavola;
+        }
+
         if (hasText)
         {
             return PdfClass.Ok;

@@ -41,9 +41,9 @@ public class IngestionTests
         Assert.True(result.Success, result.Message);
         Assert.Equal("Documenti aggiunti all'archivio. 2 tra disegni e scansioni sono da descrivere per renderli cercabili.", result.Message);
         Assert.Equal([("impianti/pompa.pdf", PdfClass.DisegnoTavola, "pompa.md", "impianti"),
-                      ("tavole/tav-02.pdf", PdfClass.ImmagineNonCercabile, "tav-02.md", "tavole")],
+                      ("tavole/tav-02.pdf", PdfClass.DisegnoTavola, "tav-02.md", "tavole")],
             result.ProxyTodos.Select(t => (t.PdfRelativePath, t.Class, t.TwinMdName, t.Area)).Order());
-        Assert.StartsWith("---\npdf-source: tav-02.pdf\ntitle: Tav 02\narea: tavole\ntipo: scansione\n",
+        Assert.StartsWith("---\npdf-source: tav-02.pdf\ntitle: Tav 02\narea: tavole\ntipo: tavola\n",
             result.ProxyTodos.Single(t => t.PdfFileName == "tav-02.pdf").Scaffold);
         Assert.True(result.EmbeddingCount >= 3);
         Assert.False(result.Enriched);

@@ -25,7 +25,8 @@ public sealed class ChatApp : IAsyncLifetime
         ("audio/amplificatore.md", "---\ntitle: Amplificatore di sala\narea: audio\ntipo: procedura\n---\n# Amplificatore di sala\n\n" +
             "## Accensione\n\nAccendere il mixer prima dell'amplificatore. Poi accendere l'amplificatore con il volume a zero.\n"),
         ("audio/microfoni.md", "---\ntitle: Microfoni\narea: audio\ntipo: scheda\n---\n# Microfoni\n\n" +
-            "I radiomicrofoni si ricaricano sulla base. Le batterie durano otto ore.\n"));
+            "I radiomicrofoni si ricaricano sulla base. Le batterie durano otto ore.\n"),
+        ("manuali/mixer-utente.pdf", "%PDF-1.4"));
     public T Get<T>() where T : notnull => _host.Services.GetRequiredService<T>();
 
     public async Task InitializeAsync()
@@ -160,6 +161,8 @@ public class ChatJobTests(ChatApp app) : IClassFixture<ChatApp>
             (authoring.Draft.Title, authoring.Draft.Area, authoring.Draft.Tipo));
         Assert.Contains("Le batterie durano otto ore.", authoring.Draft.Body);
         Assert.Contains("Ho scritto la nota", authoring.Transcript[^1].RawMarkdown);
+        await authoring.SendAsync("Aggiungi quali manuali ci sono");
+        Assert.Contains("(slug: manuali/mixer-utente.pdf)", authoring.Draft.Body);   // listed by list_manuals
         var saved = await authoring.SaveAsync();
         Assert.False(authoring.Draft.Dirty);
         var file = Path.Combine(app.Kb, saved["Salvato: ".Length..]);

@@ -30,11 +30,11 @@ public class PdfTriageTests
         WritePdf(kb, "manuali/guida-utente.pdf", "Accensione caldaia");
 
         var triage = FolderKbBuilder.Triage(kb).ToDictionary(t => t.Slug);
-        Assert.Equal((PdfClass.ImmagineNonCercabile, true, true, false), Row(triage["tavole/tav-01.pdf"]));
+        Assert.Equal((PdfClass.DisegnoTavola, true, true, false), Row(triage["tavole/tav-01.pdf"]));
         Assert.Equal((PdfClass.Ok, true, true, true), Row(triage["impianti/scheda.pdf"]));
         Assert.Equal((PdfClass.Ok, false, false, true), Row(triage["manuali/guida-utente.pdf"]));
-        var forced = FolderKbBuilder.Triage(kb, new Dictionary<string, PdfClass> { ["tavole/tav-01.pdf"] = PdfClass.DisegnoTavola });
-        Assert.Equal(PdfClass.DisegnoTavola, forced.Single(t => t.Slug == "tavole/tav-01.pdf").Class);
+        var forced = FolderKbBuilder.Triage(kb, new Dictionary<string, PdfClass> { ["tavole/tav-01.pdf"] = PdfClass.Ok });
+        Assert.Equal(PdfClass.Ok, forced.Single(t => t.Slug == "tavole/tav-01.pdf").Class);
 
         var docs = new FolderDocumentSource(kb).Load();
         var guida = docs.Single(d => d.Slug == "manuali/guida-utente.pdf");

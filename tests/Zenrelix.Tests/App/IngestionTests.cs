@@ -33,10 +33,8 @@ public class IngestionTests
         Assert.Equal(["impianti/pompa.pdf", "tavole/tav-01.pdf", "tavole/tav-02.pdf"], preview.Pdfs.Select(p => p.Slug).Order());
         Assert.True(ingestion.ModelReady);
 
-        var steps = new List<string>();
         var result = await ingestion.ImportAsync(new IngestionRequest(src,
-            Overrides: new Dictionary<string, PdfClass> { ["impianti/pompa.pdf"] = PdfClass.DisegnoTavola }),
-            new Progress<string>(steps.Add));
+            Overrides: new Dictionary<string, PdfClass> { ["impianti/pompa.pdf"] = PdfClass.DisegnoTavola }));
 
         Assert.True(result.Success, result.Message);
         Assert.Equal("Documenti aggiunti all'archivio. 2 tra disegni e scansioni sono da descrivere per renderli cercabili.", result.Message);

@@ -18,7 +18,7 @@ public class KbLoadTests
         config.PendingArgs = ["--kb", kb];
         var (loader, _) = AppHome.Services(config);
         var seen = new List<KbStatus>();
-        loader.Changed += () => { if (seen.LastOrDefault() != loader.Status) seen.Add(loader.Status); };
+        loader.Changed += () => { lock (seen) if (seen.LastOrDefault() != loader.Status) seen.Add(loader.Status); };
 
         await loader.ReloadAsync();
 
@@ -30,7 +30,6 @@ public class KbLoadTests
         Assert.NotNull(ctx.Chat);
         Assert.Equal("caldaia", ctx.Search.Search("pulizia bruciatore", SearchMode.Semantic, 5, false)[0].Slug);
         Assert.Contains("caldaia", ctx.RenderNote("giardino/prato")!.Value.Html);
-        Assert.Equal(100, loader.Progress.Percent);
         Assert.True(File.Exists(Path.Combine(AppConfig.LocalDir, "index-cache.sqlite")));
         var saved = AppConfig.Load();
         Assert.Equal((kb, Path.Combine(AppConfig.LocalDir, "model")), (saved.KbPath, saved.ModelPath));

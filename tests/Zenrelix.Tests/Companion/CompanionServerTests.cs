@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using Microsoft.Extensions.DependencyInjection;
 using Zenrelix.App.Services;
 using Zenrelix.Companion;
+using Zenrelix.Companion.Services;
 using Zenrelix.Ui.Abstractions;
 using Zenrelix.Ui.Backends;
 
@@ -68,6 +69,30 @@ public sealed class CompanionServerTests : IAsyncLifetime
         var graph = await remote.GetKnowledgeGraphAsync();
         Assert.Equal((await local.GetKnowledgeGraphAsync()).Edges.Count, graph.Edges.Count);
         Assert.NotEmpty(graph.Edges);
+    }
+
+    [Fact]
+    public async Task A_start_on_a_busy_port_fails_and_leaves_the_server_stopped_and_startable()
+    {
+        var other = ActivatorUtilities.CreateInstance<CompanionServer>(_sp);
+        await Assert.ThrowsAnyAsync<IOException>(() => other.StartAsync(new CompanionOptions { Port = _server.Port, BindAll = false }));
+        Assert.False(other.Running);
+        await other.StartAsync(new CompanionOptions { Port = DesktopServices.FreePort(), BindAll = false });
+        Assert.True(other.Running);
+        await other.StopAsync();
+    }
+
+    [Fact]
+    public async Task A_shared_document_address_opens_that_document_in_the_reader()
+    {
+        await LoadKbAsync();
+        using var browser = new Bunit.BunitContext();
+        browser.JSInterop.Mode = Bunit.JSRuntimeMode.Loose;
+        await new WebShareService(browser.JSInterop.JSRuntime).ShareAsync("caldaia", "Manutenzione caldaia");
+        var path = (string)browser.JSInterop.Invocations["zenrelix.shareUrl"].Single().Arguments[1]!;
+        var page = await _http.GetStringAsync(path.TrimStart('/'));
+        Assert.DoesNotContain("reader-empty", page);
+        Assert.Contains("Manutenzione caldaia", page);
     }
 
     [Fact]

@@ -23,6 +23,9 @@ public partial class Reader : IDisposable
     [Inject] private IKbBackend Backend { get; set; } = default!;
     [Inject] private ReaderState State { get; set; } = default!;
 
+    /// <summary>The document that a shared address (<c>/reader?doc=slug</c>) opens.</summary>
+    [SupplyParameterFromQuery(Name = "doc")] public string? Doc { get; set; }
+
     private IReadOnlyList<KbDocCard> _docs = Array.Empty<KbDocCard>();
     private List<KbDocCard> _filtered = new();
     private IReadOnlyList<DocTypeChip> _typeChips = Array.Empty<DocTypeChip>();
@@ -36,7 +39,11 @@ public partial class Reader : IDisposable
         Backend.Changed += OnBackendChanged;
     }
 
-    protected override async Task OnInitializedAsync() => await LoadDocsAsync();
+    protected override async Task OnInitializedAsync()
+    {
+        if (!string.IsNullOrEmpty(Doc)) await State.OpenNoteAsync(Doc);
+        await LoadDocsAsync();
+    }
 
     /// <summary>Loads the knowledge base's document cards, ordered by title.</summary>
     private async Task LoadDocsAsync()

@@ -172,7 +172,9 @@ public sealed class CompanionServer
         Zenrelix.Companion.Api.ExportApi.Map(_app);
         _app.MapRazorComponents<Companion.Web.App>().AddInteractiveServerRenderMode()
             .AddAdditionalAssemblies(typeof(Zenrelix.Ui.Components.Pages.Search).Assembly);
-        await _app.StartAsync();
+        // Se l'avvio fallisce (es. porta occupata) il server resta fermo e può essere riavviato.
+        try { await _app.StartAsync(); }
+        catch { await _app.DisposeAsync(); _app = null; _opts = null; throw; }
         Changed?.Invoke();
     }
 

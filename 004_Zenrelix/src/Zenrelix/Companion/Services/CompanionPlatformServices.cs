@@ -31,8 +31,8 @@ public sealed class WebShareService(IJSRuntime js) : IShareService
     {
         try
         {
-            // Only the reader address is shared; the slug argument is never used.
-            await js.InvokeVoidAsync("zenrelix.shareUrl", title, "/reader");
+            // The reader address that opens the document.
+            await js.InvokeVoidAsync("zenrelix.shareUrl", title, "/reader?doc=" + Uri.EscapeDataString(slug));
             // Returned as soon as the helper runs, even if the user then cancels the share.
             return "Condivisione avviata";
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using YamlDotNet.Serialization;
 
 namespace Zenrelix.Engine.Content;
 
@@ -14,6 +15,15 @@ public static class MdFrontmatter
 {
     /// <summary>Default <c>tipo</c> for a note that has no frontmatter yet.</summary>
     public const string DefaultTipo = "nota";
+
+    private static readonly ISerializer Yaml = new SerializerBuilder().WithNewLine("\n").Build();
+
+    /// <summary>
+    /// One <c>key: value</c> frontmatter line; the value is quoted where ':' or '#' would change
+    /// how the YAML reads back.
+    /// </summary>
+    public static string Line(string key, string value) =>
+        Yaml.Serialize(new Dictionary<string, string> { [key] = value });
 
     /// <summary>
     /// Returns <paramref name="content"/> unchanged when it already opens with a
@@ -46,9 +56,7 @@ public static class MdFrontmatter
 
         var sb = new StringBuilder();
         sb.Append("---\n");
-        // The title is written unquoted, so a title containing ':' or '#' changes how the YAML
-        // reads back.
-        sb.Append("title: ").Append(title).Append('\n');
+        sb.Append(Line("title", title));
         if (area is not null)
         {
             sb.Append("area: ").Append(area).Append('\n');

@@ -11,8 +11,7 @@ public sealed record GraphDiagnostics(
     IReadOnlyList<IReadOnlyList<string>> SmallComponents)  // components other than the largest, for diagnostic output
 {
     /// <summary>
-    /// This is true only when at least one non-wikilink edge exists, since embed and proxy edges
-    /// are counted as semantic too.
+    /// This is true only when at least one semantic edge exists; embed and proxy edges do not count.
     /// </summary>
     public bool SemanticConsidered => SemanticEdgeCount > 0;
 
@@ -42,7 +41,7 @@ public sealed record GraphDiagnostics(
             if (si == ti) continue;
             anyDeg[si]++; anyDeg[ti]++;
             if (e.Kind == EdgeKind.Wikilink) { wikiDeg[si]++; wikiDeg[ti]++; wikiEdges++; }
-            else semEdges++;
+            else if (e.Kind == EdgeKind.Semantic) semEdges++;
             Union(si, ti);
         }
 

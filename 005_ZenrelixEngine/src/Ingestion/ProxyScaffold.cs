@@ -26,11 +26,10 @@ public static class ProxyScaffold
     {
         var sb = new System.Text.StringBuilder();
         sb.Append("---\n");
-        // The value is written unquoted; a filename with YAML-significant characters such as `:`
-        // or `#` would change how the frontmatter parses.
-        sb.Append(ProxyPairing.PdfSourceKey).Append(": ").Append(pdfFileName).Append('\n');
-        // Title is written raw as well, with the same YAML quoting caveat.
-        sb.Append("title: ").Append(title).Append('\n');
+        // Quoted where YAML-significant characters such as `:` or `#` would change how the
+        // frontmatter parses.
+        sb.Append(Content.MdFrontmatter.Line(ProxyPairing.PdfSourceKey, pdfFileName));
+        sb.Append(Content.MdFrontmatter.Line("title", title));
         // Optional keys are omitted entirely rather than written empty.
         if (!string.IsNullOrWhiteSpace(area)) sb.Append("area: ").Append(area).Append('\n');
         sb.Append("tipo: ").Append(tipo).Append('\n');

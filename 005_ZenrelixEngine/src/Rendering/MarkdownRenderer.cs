@@ -87,7 +87,8 @@ public sealed partial class MarkdownRenderer
             if (href.Length == 0)
                 return m.Value;
 
-            // Resolve the full link text, spaces intact.
+            // Resolve the full link text, spaces intact (a percent-encoded href is decoded first).
+            href = Uri.UnescapeDataString(href);
             var resolved = _resolver.Resolve(href);
             var broken = resolved is null;
             // An unresolved link still gets a deep link using its raw text, marked broken.

@@ -58,15 +58,18 @@ public static partial class Chunker
         string heading = title;                        // running context
         var blocks = new List<string>();
         int currentLen = 0;
+        int carried = 0;                               // 1 while blocks[0] is the overlap of the previous chunk
 
         void Flush()
         {
             if (blocks.Count == 0) return;
             var text = string.Join("\n\n", blocks).Trim();
-            if (text.Length > 0)
+            // The carried overlap alone would only repeat the previous chunk.
+            if (text.Length > 0 && blocks.Count > carried)
                 chunks.Add(new Chunk(slug, heading, text, isManual));
             blocks.Clear();
             currentLen = 0;
+            carried = 0;
         }
 
         // Paragraphs and nothing else.
@@ -98,15 +101,15 @@ public static partial class Chunker
                     // keep the last block as overlap for the next chunk
                     var last = blocks[^1];
                     Flush();
-                    // The carried block is added after Flush, so it appears in both chunks; a body
-                    // with one long paragraph can repeat that block in consecutive chunks.
+                    // The carried block is added after Flush, so it appears in both chunks, but only
+                    // when the next chunk gets a block of its own.
                     blocks.Add(last);
                     currentLen = last.Length + 2;
+                    carried = 1;
                 }
             }
         }
-        // Flushes the trailing chunk; a carried overlap block alone also becomes a chunk here,
-        // even if it repeats the previous one.
+        // Flushes the trailing chunk; a carried overlap block alone is dropped.
         Flush();
 
         // Empty or heading-only bodies end up here, and the title is both heading and text.

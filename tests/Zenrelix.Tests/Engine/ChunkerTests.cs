@@ -16,4 +16,19 @@ public class ChunkerTests
         Assert.Equal([(1, "Pagina uno", true), (3, "Pagina tre", true)], pdf.Select(c => (c.Page, c.Text, c.IsManual)));
         Assert.Equal((0, "Manuale"), Chunker.SplitPdf("m.pdf", "Manuale", []).Select(c => (c.Page, c.Text)).Single());
     }
+
+    [Fact]
+    public void A_full_chunk_carries_its_last_block_into_the_next_but_never_repeats_it_alone()
+    {
+        string Words(string w, int n) => string.Join(" ", Enumerable.Repeat(w, n));
+        var (a, b, c) = (Words("alfa", 80), Words("beta", 70), Words("gamma", 30));
+        var chunks = Chunker.Split("s", "T", $"{a}\n\n{b}\n\n{c}\n\n## Dopo\n{Words("delta", 150)}\n\n## Fine\nFine.", false);
+        Assert.Equal([("T", $"{a}\n\n{b}"), ("T", $"{b}\n\n{c}"), ("Dopo", Words("delta", 150)), ("Fine", "Fine.")],
+            chunks.Select(x => (x.Heading, x.Text)));
+
+        var longParagraph = Words("parola", 400);
+        var pieces = Chunker.Split("s", "T", longParagraph, false).Select(x => x.Text).ToList();
+        Assert.Equal(3, pieces.Count);
+        Assert.Equal(longParagraph, string.Join(" ", pieces));
+    }
 }

@@ -19,5 +19,11 @@ public class FrontmatterTests
         Assert.Equal("---\ntitle: Titolo\narea: audio\ntipo: nota\n---\n\n# Titolo\ntesto",
             MdFrontmatter.Ensure(@"impianti\audio\x.md", "# Titolo\ntesto"));
         Assert.Equal("---\nx: [\n---\nT", MdFrontmatter.Ensure("a/x.md", "---\nx: [\n---\nT"));
+
+        // A title or a PDF name with ':' or '#' reads back whole.
+        var colon = Frontmatter.Parse(MdFrontmatter.Ensure("x.md", "# Caldaia: pressione #2\ntesto")).Front;
+        Assert.Equal("Caldaia: pressione #2", colon.GetString("title"));
+        var proxy = Frontmatter.Parse(Zenrelix.Engine.Ingestion.ProxyScaffold.BuildProxySkeleton("tav #3.pdf", "Tav: 3")).Front;
+        Assert.Equal(("tav #3.pdf", "Tav: 3"), (proxy.GetString("pdf-source"), proxy.GetString("title")));
     }
 }

@@ -147,7 +147,7 @@ public static class KbPackage
         var removals = baseManifest.Files.Where(f => !currentPaths.Contains(f.Path)).Select(f => f.Path).ToList();
 
         var manifest = new KbManifest(Format, baseManifest.KbId, baseManifest.KbName, "delta", version, baseManifest.Version, createdUtc, changed, removals);
-        var usedSidecar = sidecar == null ? null : changed.Where(f => sidecar.ContainsKey(f.Sha256)).ToDictionary(f => f.Sha256, f => sidecar[f.Sha256], StringComparer.OrdinalIgnoreCase);
+        var usedSidecar = sidecar == null ? null : changed.Where(f => sidecar.ContainsKey(f.Sha256)).DistinctBy(f => f.Sha256, StringComparer.OrdinalIgnoreCase).ToDictionary(f => f.Sha256, f => sidecar[f.Sha256], StringComparer.OrdinalIgnoreCase);
         WriteZip(outFile, manifest, kbDir, changed.Select(f => f.Path), usedSidecar);
         return manifest;
     }
@@ -246,7 +246,8 @@ public static class KbPackage
         if (installed == null)
         {
             // Primo aggiornamento: nessun file riconosciuto dal produttore — sostituzione totale.
-            ClearDir(dataDir);
+            // Uno stato presente ma illeggibile non è un primo aggiornamento: i file restano.
+            if (!File.Exists(Path.Combine(dataDir, StateFileName))) ClearDir(dataDir);
         }
         else
         {
@@ -257,7 +258,7 @@ public static class KbPackage
             CleanEmptyDirs(dataDir);
         }
 
-        ExtractFiles(pkgFile, dataDir);
+        ExtractFiles(pkgFile, dataDir, manifest);
 
         // Sidecar di ricerca precaricato (`index/*.vec`), se presente nel package.
         var indexDir = Path.Combine(dataDir, IndexDirName);
@@ -272,8 +273,8 @@ public static class KbPackage
     }
 
     /// <summary>
-    /// Applica un delta: verifica la base, estrae i file nuovi/modificati, rimuove quelli
-    /// dichiarati e aggiorna lo stato. Tutto ripetibile — rieseguirlo approda allo stesso esito.
+    /// Applica un delta: verifica la base, rimuove i file dichiarati, estrae quelli
+    /// nuovi/modificati e aggiorna lo stato. Tutto ripetibile — rieseguirlo approda allo stesso esito.
     /// </summary>
     public static KbApplyResult ApplyDelta(string pkgFile, string dataDir, KbManifest installed)
     {
@@ -287,10 +288,10 @@ public static class KbPackage
         var before = new HashSet<string>(EnumerateFiles(dataDir).Select(f => f.Rel).Where(rel => !installed.Files.Any(i => string.Equals(i.Path, rel, StringComparison.OrdinalIgnoreCase))), StringComparer.OrdinalIgnoreCase);
         var added = manifest.Files.Select(f => f.Path).Where(before.Contains).ToList();
 
-        ExtractFiles(pkgFile, dataDir);
-        ExtractSidecar(pkgFile, dataDir);
-
         foreach (var rel in manifest.Removals) DeleteRel(dataDir, rel);
+
+        ExtractFiles(pkgFile, dataDir, manifest);
+        ExtractSidecar(pkgFile, dataDir);
 
         var byPath = installed.Files.ToDictionary(f => f.Path, f => f, StringComparer.OrdinalIgnoreCase);
         foreach (var rel in manifest.Removals) byPath.Remove(rel);
@@ -358,14 +359,16 @@ public static class KbPackage
     // Helper
     // ------------------------------------------------------------------
 
-    private static void ExtractFiles(string pkgFile, string dataDir)
+    private static void ExtractFiles(string pkgFile, string dataDir, KbManifest manifest)
     {
         using var zip = ZipFile.OpenRead(pkgFile);
+        var listed = new HashSet<string>(manifest.Files.Select(f => f.Path), StringComparer.Ordinal);
         foreach (var entry in zip.Entries)
         {
             if (!entry.FullName.StartsWith(FilesPrefix, StringComparison.Ordinal) || entry.FullName.EndsWith('/')) continue;
             var rel = entry.FullName[FilesPrefix.Length..];
-            var dest = Path.Combine(dataDir, rel.Replace('/', Path.DirectorySeparatorChar));
+            if (!listed.Contains(rel)) continue; // solo i file del manifest, validati
+            var dest = Inside(dataDir, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             ClearReadOnly(dest);
             entry.ExtractToFile(dest, true);
@@ -391,10 +394,20 @@ public static class KbPackage
 
     internal static void DeleteRel(string dataDir, string rel)
     {
-        var dest = Path.Combine(dataDir, rel.Replace('/', Path.DirectorySeparatorChar));
+        var dest = Inside(dataDir, rel);
         if (!File.Exists(dest)) return;
         ClearReadOnly(dest);
         File.Delete(dest);
+    }
+
+    /// <summary>Percorso assoluto di <paramref name="rel"/> dentro <paramref name="dir"/>; rifiuta quelli che ne escono.</summary>
+    private static string Inside(string dir, string rel)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dir));
+        var dest = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
+        if (!dest.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+            throw new InvalidOperationException("Percorso non valido nel package: " + rel);
+        return dest;
     }
 
     /// <summary>

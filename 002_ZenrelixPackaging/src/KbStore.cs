@@ -93,7 +93,7 @@ public static class KbStore
         var present = files.Where(f => File.Exists(Path.Combine(dataDir, f.Path.Replace('/', Path.DirectorySeparatorChar))))
                            .Select(f => f.Path).ToList();
 
-        ExtractFilesInto(pkgFile, dataDir, installRoot);
+        ExtractFilesInto(pkgFile, dataDir, installRoot, manifest);
         KbPackage.ExtractSidecar(pkgFile, dataDir);
         KbPackage.SetPackageReadOnly(dataDir, files);
 
@@ -139,12 +139,12 @@ public static class KbStore
                           && File.Exists(Path.Combine(dataDir, rel.Replace('/', Path.DirectorySeparatorChar))))
             .ToList();
 
-        ExtractFilesInto(pkgFile, dataDir, installRoot);
-        KbPackage.ExtractSidecar(pkgFile, dataDir);
-        // Removals are deleted only after extraction, so a path that is both removed and added
-        // ends up absent on disk, matching the merged list.
+        // Removals are deleted before extraction, so a path that is both removed and added
+        // ends up with its new version on disk, matching the merged list; they stay inside the root.
         foreach (var rel in manifest.Removals)
-            KbPackage.DeleteRel(dataDir, Rooted(installRoot, rel));
+            KbPackage.DeleteRel(Path.Combine(dataDir, installRoot), rel);
+        ExtractFilesInto(pkgFile, dataDir, installRoot, manifest);
+        KbPackage.ExtractSidecar(pkgFile, dataDir);
         KbPackage.SetPackageReadOnly(dataDir, merged);
 
         // Vale il kbId del package già installato, con versione e data del delta.
@@ -338,10 +338,11 @@ public static class KbStore
         catch { }
     }
 
-    private static void ExtractFilesInto(string pkgFile, string dataDir, string installRoot)
+    private static void ExtractFilesInto(string pkgFile, string dataDir, string installRoot, KbManifest manifest)
     {
         using var zip = ZipFile.OpenRead(pkgFile);
         const string prefix = "files/";
+        var listed = manifest.Files.Select(f => f.Path).ToHashSet(StringComparer.Ordinal);
         var baseRel = Path.Combine(dataDir, installRoot.Replace('/', Path.DirectorySeparatorChar));
         // An empty combined path resolves to the current directory; trimming the trailing
         // separator lets the prefix check below append exactly one separator.
@@ -351,6 +352,8 @@ public static class KbStore
             if (!entry.FullName.StartsWith(prefix, StringComparison.Ordinal) || entry.FullName.EndsWith('/'))
                 continue;
             var rel = entry.FullName[prefix.Length..];
+            // Only entries the manifest lists, and so validated, are extracted.
+            if (!listed.Contains(rel)) continue;
             var dest = Path.GetFullPath(Path.Combine(baseDir, rel.Replace('/', Path.DirectorySeparatorChar)));
             // Rejects entries whose resolved path escapes the install root, such as "files/../x";
             // appending the separator also rejects a sibling folder that merely shares the root's

@@ -82,8 +82,9 @@ public class KbPackageTests
         var full = KbPackage.CreateFull(src, Path.Combine(dir, "v1.khkbpkg"), "kb", "KB", 1, Now);
         KbFolder.Write(src, "a.md", "uno bis");
         File.Delete(Path.Combine(src, "b.md"));
-        KbFolder.Write(src, "c.md", "ci");
-        var delta = KbPackage.CreateDelta(src, Path.Combine(dir, "v2.khkbpkg"), full, 2, Now);
+        KbFolder.Write(src, "c.md", "uno bis");   // stesso contenuto di a.md, stesso sidecar
+        var delta = KbPackage.CreateDelta(src, Path.Combine(dir, "v2.khkbpkg"), full, 2, Now,
+            new Dictionary<string, byte[]> { [KbPackage.Sha256(Path.Combine(src, "a.md"))] = [1] });
         Assert.Equal(["a.md", "c.md"], delta.Files.Select(f => f.Path));
         Assert.Equal(["b.md"], delta.Removals);
 
@@ -106,20 +107,57 @@ public class KbPackageTests
     public void Entry_leaving_the_install_root_is_refused()
     {
         var dir = KbFolder.Make();
-        var pkg = Path.Combine(dir, "slip.khkbpkg");
+        var pkg = Package(dir, "slip.khkbpkg", "full", 1, [], ("../../evil.md", "x"));
         var data = Path.Combine(dir, "data");
-        using (var zip = ZipFile.Open(pkg, ZipArchiveMode.Create))
-        {
-            var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData("x"u8)).ToLowerInvariant();
-            var manifest = new KbManifest(1, "kb", "KB", "full", 1, 0, Now, [new KbFileEntry("../../evil.md", sha, 1)], []);
-            using (var w = new StreamWriter(zip.CreateEntry(KbPackage.ManifestName).Open()))
-                w.Write(JsonSerializer.Serialize(manifest, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
-            using (var w = new StreamWriter(zip.CreateEntry("files/../../evil.md").Open())) w.Write("x");
-        }
 
         Assert.True(KbPackage.Validate(pkg).Ok);
         var ex = Assert.Throws<InvalidOperationException>(() => KbStore.Install(pkg, data));
         Assert.Contains("Percorso non valido", ex.Message);
+        Assert.Throws<InvalidOperationException>(() => KbPackage.ApplyFull(pkg, Path.Combine(dir, "a", "b")));
         Assert.False(File.Exists(Path.Combine(dir, "evil.md")));
+    }
+
+    [Fact]
+    public void Apply_keeps_local_files_and_deletes_only_inside_the_package_folder()
+    {
+        var dir = KbFolder.Make(("fuori.md", "x"), ("store/fuori.md", "x"));
+        var v1 = Package(dir, "v1.khkbpkg", "full", 1, [], ("a.md", "uno"));
+        using (var zip = ZipFile.Open(v1, ZipArchiveMode.Update))   // voce non elencata nel manifest
+        using (var w = new StreamWriter(zip.CreateEntry("files/extra.md").Open())) w.Write("x");
+        var v2 = Package(dir, "v2.khkbpkg", "delta", 2, ["a.md"], ("a.md", "uno bis"));
+        var slip = Package(dir, "slip.khkbpkg", "delta", 2, ["../fuori.md"]);
+
+        // Stato installato illeggibile: non è un primo aggiornamento, la nota locale resta.
+        var store = Path.Combine(dir, "store");
+        var data = KbFolder.Make(("mia.md", "nota locale"), (KbPackage.StateFileName, "{"));
+        var full = KbPackage.ApplyFull(v1, data).State;
+        KbStore.Install(v1, store);
+        Assert.True(File.Exists(Path.Combine(data, "mia.md")));
+        Assert.False(File.Exists(Path.Combine(data, "extra.md")) || File.Exists(Path.Combine(store, "kb", "extra.md")));
+
+        Assert.Throws<InvalidOperationException>(() => KbPackage.ApplyDelta(slip, data, full));
+        Assert.Throws<InvalidOperationException>(() => KbStore.Install(slip, store));
+        Assert.True(File.Exists(Path.Combine(dir, "fuori.md")) && File.Exists(Path.Combine(store, "fuori.md")));
+
+        // Rimosso e spedito di nuovo: resta la nuova versione, come nello stato.
+        KbPackage.ApplyDelta(v2, data, full);
+        KbStore.Install(v2, store);
+        Assert.Equal("uno bis", File.ReadAllText(Path.Combine(data, "a.md")));
+        Assert.Equal("uno bis", File.ReadAllText(Path.Combine(store, "kb", "a.md")));
+    }
+
+    /// <summary>Package scritto a mano: manifest (kbId "kb") e le voci <c>files/</c> date.</summary>
+    private static string Package(string dir, string name, string type, int version, string[] removals, params (string Path, string Text)[] files)
+    {
+        var pkg = Path.Combine(dir, name);
+        var entries = files.Select(f => new KbFileEntry(f.Path,
+            Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(f.Text))).ToLowerInvariant(), f.Text.Length)).ToList();
+        using var zip = ZipFile.Open(pkg, ZipArchiveMode.Create);
+        using (var w = new StreamWriter(zip.CreateEntry(KbPackage.ManifestName).Open()))
+            w.Write(JsonSerializer.Serialize(new KbManifest(1, "kb", "KB", type, version, version - 1, Now, entries, removals),
+                new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        foreach (var (path, text) in files)
+            using (var w = new StreamWriter(zip.CreateEntry(KbPackage.FilesPrefix + path).Open())) w.Write(text);
+        return pkg;
     }
 }

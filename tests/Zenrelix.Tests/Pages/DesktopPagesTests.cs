@@ -179,4 +179,26 @@ public sealed class DesktopPagesTests : IDisposable
         Assert.DoesNotContain("non è ancora pronta", cut.Markup);
         Directory.Delete(src, true);
     }
+
+    [Fact]
+    public async Task Explore_and_Gallery_reload_on_the_renderer_when_the_KB_changes()
+    {
+        await S<KbLoader>().ReloadAsync();
+        var explore = _ctx.Render<Zenrelix.Ui.Components.Pages.Explore>();
+        var gallery = _ctx.Render<Zenrelix.Ui.Components.Pages.Gallery>();
+        File.WriteAllText(Path.Combine(_kb, "pompa.md"), "# Pompa di calore\n\nSbrinamento invernale.");
+        File.Copy(Path.Combine(_kb, "foto.png"), Path.Combine(_kb, "quadro.png"));
+        static int Cards(object page) => ((IReadOnlyCollection<Zenrelix.Ui.Abstractions.KbDocCard>)page.GetType()
+            .GetField("_all", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!).Count;
+
+        // The KB reloads on a background thread while the renderer is busy: the lists it renders stay as they are.
+        await explore.InvokeAsync(() =>
+        {
+            Task.Run(S<KbLoader>().ReloadAsync).Wait();
+            Assert.Equal((3, 1), (Cards(explore.Instance), Cards(gallery.Instance)));
+        });
+
+        explore.WaitForAssertion(() => Assert.Contains("Pompa di calore", explore.Markup));
+        gallery.WaitForAssertion(() => Assert.Equal(2, gallery.FindAll(".gallery-cell").Count));
+    }
 }

@@ -1,6 +1,11 @@
+using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 using Zenrelix.Engine.Graph;
 using Zenrelix.Ui.Abstractions;
+using Zenrelix.Ui.Backends;
 using Zenrelix.Ui.Services;
 
 namespace Zenrelix.Tests.Ui;
@@ -25,6 +30,30 @@ public class GraphAndLockTests
         var edges = el.GetProperty("edges").EnumerateArray().Select(e => e.GetProperty("data")).ToList();
         Assert.Equal(["audio__man__Wikilink", "f.jpg__audio__Proxy", "audio__man__Semantic"], edges.Select(e => e.GetProperty("id").GetString()));
         Assert.Equal(["wikilink", "proxy", "semantic"], edges.Select(e => e.GetProperty("kind").GetString()));
+    }
+
+    // Answers the web client's graph and info calls a moment later, as a server does.
+    private sealed class SlowKbHandler(KnowledgeGraph graph) : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await Task.Delay(50, ct);
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = request.RequestUri!.AbsolutePath.EndsWith("/graph")
+                ? JsonContent.Create(graph) : JsonContent.Create(new KbInfo("kb", 1, false, false, true)) };
+        }
+    }
+
+    [Fact]
+    public void Graph_page_draws_the_graph_once_it_has_loaded()
+    {
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var graph = new KnowledgeGraph([new GraphNode("audio", "Audio", "Audio", "Guida", false, 0)], []);
+        ctx.Services.AddSingleton<IKbBackend>(new HttpKbBackend(new HttpClient(new SlowKbHandler(graph)) { BaseAddress = new Uri("http://127.0.0.1/") }));
+
+        var cut = ctx.Render<Zenrelix.Ui.Components.Pages.Graph>();
+
+        cut.WaitForAssertion(() => Assert.Single(ctx.JSInterop.Invocations["zenrelix.loadGraph"]));
     }
 
     private sealed class MemoryPasswordStore : IEditPasswordStore

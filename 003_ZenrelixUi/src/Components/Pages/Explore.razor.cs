@@ -189,9 +189,9 @@ public class Explore : ComponentBase, IDisposable
     private async void OnChanged()
     {
         // async void, so any exception not caught here cannot reach a caller. LoadAsync runs
-        // before the marshal and changes _all and _groups on the calling thread; only
-        // StateHasChanged goes through InvokeAsync.
-        try { await LoadAsync(); await InvokeAsync(StateHasChanged); }
+        // inside the marshal too, so _all and _groups change only on the renderer, never while
+        // a render or a filter change reads them.
+        try { await InvokeAsync(async () => { await LoadAsync(); StateHasChanged(); }); }
         catch { /* circuito disconnesso */ }
     }
 

@@ -201,9 +201,9 @@ public class Gallery : ComponentBase, IDisposable
     /// sul renderer prima di ricaricare e ridisegnare.</summary>
     private async void OnChanged()
     {
-        // Reloads and filters away from the renderer, then redraws through InvokeAsync; the catch
-        // also absorbs a failed load, leaving the previous data on screen.
-        try { await LoadAsync(); await InvokeAsync(StateHasChanged); }
+        // Reloads, filters and redraws on the renderer through InvokeAsync; the catch also
+        // absorbs a failed load, leaving the previous data on screen.
+        try { await InvokeAsync(async () => { await LoadAsync(); StateHasChanged(); }); }
         catch { /* circuito disconnesso */ }
     }
 

@@ -25,6 +25,7 @@ public partial class Graph
     private bool _showImages = true;
     private bool _hasImages;
     private IReadOnlyList<GraphAreaLegendEntry> _areas = Array.Empty<GraphAreaLegendEntry>();
+    private bool _drawn;
 
     private int NodeCount => _graph?.Nodes.Count ?? 0;
     private int EdgeCount => _graph?.Edges.Count ?? 0;
@@ -44,15 +45,18 @@ public partial class Graph
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        // Draw once after the container <div> exists.
-        if (firstRender)
+        // Draw once after the container <div> exists and the graph has loaded, which with an async
+        // backend is a render after the first.
+        if (!_drawn && _graph is not null)
+        {
+            _drawn = true;
             await RenderAsync();
+        }
     }
 
     private async Task RenderAsync()
     {
-        // A first render can run before initialization finished loading, so the graph may still be
-        // null here and the draw is skipped.
+        // Only called once the graph has loaded; null is still skipped.
         if (_graph is null) return;
 
         // The current toggle states ride along as one opts bag, so the first draw already reflects them.

@@ -80,9 +80,8 @@ public partial class Reader : IDisposable
     {
         try
         {
-            await LoadDocsAsync();
-            // Backend events may arrive off the render thread, hence InvokeAsync.
-            await InvokeAsync(StateHasChanged);
+            // Backend events may arrive off the render thread, hence InvokeAsync, for the reload too.
+            await InvokeAsync(async () => { await LoadDocsAsync(); StateHasChanged(); });
         }
         catch { /* swallowed: the component may already be disposed */ }
     }

@@ -209,6 +209,7 @@ public sealed class AuthoringSession : IAuthoringSession
 
         var toolCalled = false;
         var draftPending = false;
+        CancellationTokenSource? cts = null;
         try
         {
             var client = _llm.Create();
@@ -271,13 +272,13 @@ public sealed class AuthoringSession : IAuthoringSession
                 Tools = new List<AITool> { writeTool, kbTools, authoring.CreateManualsTool() },
             };
 
-            _cts = new CancellationTokenSource();
+            _cts = cts = new CancellationTokenSource();
             var sb = new StringBuilder();
             var last = DateTime.MinValue;
             var cancelled = false;
             try
             {
-                await foreach (var update in client.GetStreamingResponseAsync(messages, options, _cts.Token))
+                await foreach (var update in client.GetStreamingResponseAsync(messages, options, cts.Token))
                 {
                     if (!string.IsNullOrEmpty(update.Text))
                     {
@@ -304,6 +305,10 @@ public sealed class AuthoringSession : IAuthoringSession
             {
                 cancelled = true;
             }
+
+            // A new session (Reset) cancelled this turn and let go of its token source: nothing of
+            // the turn may land on the new session's draft or history.
+            if (_cts != cts) return;
 
             // Rende l'eventuale bozza arrivata dopo l'ultimo aggiornamento.
             if (draftPending) await RenderDraftAsync();
@@ -364,9 +369,13 @@ public sealed class AuthoringSession : IAuthoringSession
         }
         finally
         {
-            _cts?.Dispose();
-            _cts = null;
-            IsBusy = false;
+            cts?.Dispose();
+            // After a Reset, _cts and IsBusy belong to the new session and its next turn.
+            if (_cts == cts)
+            {
+                _cts = null;
+                IsBusy = false;
+            }
             Notify();
         }
     }

@@ -139,8 +139,6 @@ public sealed class ChatSession
             return;
         }
 
-        IsBusy = true;
-
         // The conversation is created lazily on the first question, which also becomes its title;
         // _deviceId is set by EnsureLoadedAsync, which must run before sending.
         if (_convId is null)
@@ -153,6 +151,10 @@ public sealed class ChatSession
         // The user message is persisted before the model call, so it stays saved even if the call
         // fails.
         _store.AppendMessage(_convId, "user", question);
+        // Busy only once the store calls above went through: if they throw, later sends still run.
+        IsBusy = true;
+        // The turn keeps its conversation, since NewChat or Select while it streams change _convId.
+        var convId = _convId;
         Transcript.Add(new ChatTurn { Role = ChatRole.User, RawMarkdown = question,
             Html = (MarkupString)WebUtility.HtmlEncode(question), AttachedImages = images ?? Array.Empty<ChatImage>() });
         // Placeholder assistant turn shown immediately; Thinking stays true until the first text
@@ -288,22 +290,26 @@ public sealed class ChatSession
             // ParseCitations.
             var citJson = JsonSerializer.Serialize(
                 asst.Citations.Select(c => new { c.Number, c.Slug, c.Title, c.Heading, c.Page, c.Url }));
-            _store.AppendMessage(_convId, "assistant", answer, citJson);
+            _store.AppendMessage(convId, "assistant", answer, citJson);
 
             // History is updated only after a successful or stopped response; an exception leaves
-            // _turns unchanged, though the user message is already stored.
-            _turns.Add(new ChatMessage(ChatRole.User, question));
-            _turns.Add(new ChatMessage(ChatRole.Assistant, answer));
-            // Example: after a fifth exchange _turns has 10 messages and the first 2 are dropped.
-            const int MaxTurns = 8;   // 4 scambi: memoria per i follow-up, controllo token
-            if (_turns.Count > MaxTurns) _turns.RemoveRange(0, _turns.Count - MaxTurns);
+            // _turns unchanged, though the user message is already stored. After NewChat or Select
+            // _turns holds another conversation, which this turn leaves alone.
+            if (_convId == convId)
+            {
+                _turns.Add(new ChatMessage(ChatRole.User, question));
+                _turns.Add(new ChatMessage(ChatRole.Assistant, answer));
+                // Example: after a fifth exchange _turns has 10 messages and the first 2 are dropped.
+                const int MaxTurns = 8;   // 4 scambi: memoria per i follow-up, controllo token
+                if (_turns.Count > MaxTurns) _turns.RemoveRange(0, _turns.Count - MaxTurns);
 
-            MoveCurrentTop();
+                MoveCurrentTop();
+            }
 
             // Token consumati: aggreghiamo gli update raccolti e leggiamo l'uso finale.
             var usage = updates.ToChatResponse().Usage;
             _telemetry.Record(_llm.ProviderName, _llm.Model,
-                (int)(usage?.InputTokenCount ?? 0), (int)(usage?.OutputTokenCount ?? 0), _convId!);
+                (int)(usage?.InputTokenCount ?? 0), (int)(usage?.OutputTokenCount ?? 0), convId);
         }
         catch (Exception ex)
         {

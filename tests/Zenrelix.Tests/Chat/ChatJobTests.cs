@@ -169,4 +169,30 @@ public class ChatJobTests(ChatApp app) : IClassFixture<ChatApp>
         Assert.Contains("tipo: procedura", File.ReadAllText(file));
         Assert.Contains(app.Get<KbLoader>().Kb!.Documents, d => d.Title == authoring.Draft.Title);
     }
+
+    [Fact]
+    public async Task Starting_over_while_a_turn_runs_leaves_the_turn_out_of_the_new_session()
+    {
+        // A new chat while the answer is pending: the answer is still stored in its own conversation.
+        var chat = app.Get<ChatSession>();
+        chat.NewChat();
+        string? conv = null;
+        void NewChat() { if (chat.Transcript is [.., { Streaming: true }]) { conv = chat.CurrentConvId; chat.NewChat(); } }
+        chat.Changed += NewChat;
+        try { await chat.SendAsync("Come si accende l'amplificatore?", includeManuals: false, webSearch: false); }
+        finally { chat.Changed -= NewChat; }
+        Assert.Equal(["user", "assistant"], app.Get<ChatStore>().LoadMessages(conv!).Select(m => m.Role));
+
+        // A new co-authoring session while a turn streams: the old turn adds nothing to the new session's history.
+        var authoring = app.Get<AuthoringSession>();
+        authoring.StartBlank();
+        void StartBlank() { if (authoring.Draft.Body.Length > 0) authoring.StartBlank(); }
+        authoring.Changed += StartBlank;
+        try { await authoring.SendAsync("Scrivi una procedura sulla ricarica dei microfoni"); }
+        finally { authoring.Changed -= StartBlank; }
+        var history = (List<ChatMessage>)typeof(AuthoringSession)
+            .GetField("_turns", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(authoring)!;
+        Assert.Empty(history);
+        Assert.False(authoring.IsBusy);
+    }
 }

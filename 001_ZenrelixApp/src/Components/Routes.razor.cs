@@ -28,7 +28,9 @@ public class Routes : ComponentBase
         builder.AddAttribute(3, nameof(Router.Found), (RenderFragment<RouteData>)(routeData => b =>
         {
             // The boundary sits inside Found, so an exception in a page or its MainLayout is
-            // caught here rather than tearing down the whole circuit.
+            // caught here rather than tearing down the whole circuit. Found renders again on each
+            // navigation, which recovers the boundary, so the next route shows its page again.
+            _eb?.Recover();
             b.OpenComponent<ErrorBoundary>(4);
             b.AddAttribute(5, nameof(ErrorBoundary.ChildContent), (RenderFragment)(b2 =>
             {

@@ -120,9 +120,10 @@ public sealed class KbManager
     public async Task<string> UpdateNoteAsync(string slug, string title, string? area, string? tipo, string body)
     {
         var kb = _loader.Kb;
-        // Only non-manual documents found by the resolver are rewritten in place; anything else,
-        // including an unloaded KB, falls through to SaveNoteAsync and creates a new file.
-        if (kb is not null && kb.Resolver.TryGet(slug, out var doc) && doc is not null && !doc.IsManual)
+        // Only local, non-manual documents found by the resolver are rewritten in place; anything
+        // else, including a package document or an unloaded KB, falls through to SaveNoteAsync and
+        // creates a new file.
+        if (kb is not null && kb.Resolver.TryGet(slug, out var doc) && doc is not null && !doc.IsManual && doc.IsLocal)
         {
             var path = doc.AbsolutePath;
             // se il file era sola lettura, rimuovo l'attributo per poterlo riscrivere

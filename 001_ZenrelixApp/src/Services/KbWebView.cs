@@ -24,11 +24,11 @@ public static class KbWebView
             {
                 var uri2 = new Uri(uri);
                 var rel = Uri.UnescapeDataString(uri2.AbsolutePath.TrimStart('/')).Replace('/', Path.DirectorySeparatorChar);
-                var root = Path.GetFullPath(rootProvider());
+                var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootProvider())) + Path.DirectorySeparatorChar;
                 var full = Path.GetFullPath(Path.Combine(root, rel));
-                // The resolved path must stay under the root, so an escaped "../" in the URL
-                // cannot serve files outside the KB; missing files fall through to the default
-                // handling.
+                // The resolved path must stay under the root, whose trailing separator keeps out a
+                // sibling folder such as "kb2", so an escaped "../" in the URL cannot serve files
+                // outside the KB; missing files fall through to the default handling.
                 if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !File.Exists(full)) return;
 
                 // The stream is passed to the response and not disposed here, because WebView2

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Velopack.Sources;
@@ -46,6 +47,9 @@ internal sealed class RangedFileDownloader : IFileDownloader
             req.Headers.Range = new RangeHeaderValue(downloaded, end);
             var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cancelToken);
             resp.EnsureSuccessStatusCode();   // 206 atteso; Velopack verifica poi SHA/dimensione del pacchetto
+            // A server that ignores Range answers 200 with the whole file, which then replaces
+            // what was written and ends the download.
+            if (resp.StatusCode != HttpStatusCode.PartialContent) { fs.SetLength(0); await resp.Content.CopyToAsync(fs, cancelToken); progress?.Invoke(100); return; }
             // Each body is appended to the same stream, so chunks must be requested strictly in
             // order.
             await resp.Content.CopyToAsync(fs, cancelToken);

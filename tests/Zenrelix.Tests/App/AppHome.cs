@@ -30,7 +30,8 @@ public sealed class AppHome
     }
 }
 
-/// <summary>A model feed on a free 127.0.0.1 port: model-manifest.json, then the files by name.</summary>
+/// <summary>A model feed on a free 127.0.0.1 port: model-manifest.json, then the files by name, each whole
+/// with its length (any Range header is ignored).</summary>
 public sealed class ModelFeed : IDisposable
 {
     private readonly HttpListener _http = new();
@@ -67,7 +68,11 @@ public sealed class ModelFeed : IDisposable
             HttpListenerContext ctx;
             try { ctx = await _http.GetContextAsync(); } catch { return; }
             var name = ctx.Request.Url!.AbsolutePath["/feed/".Length..];
-            if (_files.TryGetValue(name, out var body)) await ctx.Response.OutputStream.WriteAsync(body);
+            if (_files.TryGetValue(name, out var body))
+            {
+                ctx.Response.ContentLength64 = body.Length;
+                if (ctx.Request.HttpMethod != "HEAD") await ctx.Response.OutputStream.WriteAsync(body);
+            }
             else ctx.Response.StatusCode = 404;
             ctx.Response.Close();
         }

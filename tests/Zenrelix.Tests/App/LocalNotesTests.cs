@@ -32,18 +32,20 @@ public class LocalNotesTests
             File.ReadAllText(Path.Combine(data, "idrico", "pompa-guasti.md")));
         Assert.Equal("Salvato: caldaia.md",
             await drafts.SaveAsync(new NoteDraft { Title = "Caldaia", Body = "Mia versione" }, "impianti/caldaia", existingIsLocal: false));
+        Assert.Equal("Salvato: caldaia-2.md", await kb.UpdateNoteAsync("impianti/caldaia", "Caldaia", null, null, "Altra versione"));
+        Assert.Equal("# Caldaia\n", File.ReadAllText(Path.Combine(data, "impianti", "caldaia.md")));
 
         var pkg = Path.Combine(KbFolder.Make(), "mie.khkbpkg");
-        Assert.Equal("Esportate 2 note in «mie.khkbpkg».", await kb.ExportLocalNotesAsync(pkg, "Note Ufficio"));
+        Assert.Equal("Esportate 3 note in «mie.khkbpkg».", await kb.ExportLocalNotesAsync(pkg, "Note Ufficio"));
         var manifest = KbPackage.ReadManifest(pkg)!;
         Assert.Equal(("note-ufficio", "Note Ufficio"), (manifest.KbId, manifest.KbName));
-        Assert.Equal(["caldaia.md", "idrico/pompa-guasti.md"], manifest.Files.Select(f => f.Path).Order());
+        Assert.Equal(["caldaia-2.md", "caldaia.md", "idrico/pompa-guasti.md"], manifest.Files.Select(f => f.Path).Order());
 
         Assert.False(await backend.DeleteNoteAsync("impianti/caldaia"));
         Assert.True(File.Exists(Path.Combine(data, "impianti", "caldaia.md")));
         Assert.True(await backend.DeleteNoteAsync("idrico/pompa-guasti"));
         Assert.False(Directory.Exists(Path.Combine(data, "idrico")));
-        Assert.Equal(["caldaia", "impianti/caldaia"], loader.Kb!.Documents.Select(d => d.Slug).Order());
+        Assert.Equal(["caldaia", "caldaia-2", "impianti/caldaia"], loader.Kb!.Documents.Select(d => d.Slug).Order());
         loader.Dispose();
     }
 

@@ -30,4 +30,17 @@ public class ModelServiceTests
 
         Assert.Equal("Manifest modello non disponibile.", (await Ensure()).Status);
     }
+
+    [Fact]
+    public async Task An_update_from_a_server_that_ignores_ranges_is_the_file_once()
+    {
+        var bytes = new byte[11 * 1024 * 1024];   // past the one-GET threshold of 10 MB
+        Random.Shared.NextBytes(bytes);
+        using var feed = new ModelFeed(("app-full.nupkg", bytes, ""));
+        var downloader = (Velopack.Sources.IFileDownloader)Activator.CreateInstance(
+            typeof(UpdateService).Assembly.GetType("Zenrelix.App.Services.RangedFileDownloader")!, nonPublic: true)!;
+        var target = Path.Combine(KbFolder.Make(), "app-full.nupkg");
+        await downloader.DownloadFile(feed.Url + "app-full.nupkg", target, _ => { }, null, 30, CancellationToken.None);
+        Assert.Equal(bytes, File.ReadAllBytes(target));
+    }
 }

@@ -70,6 +70,37 @@ public sealed class DesktopPagesTests : IDisposable
     }
 
     [Fact]
+    public void Routes_show_the_error_of_a_page_that_fails_and_the_next_route_renders_again()
+    {
+        _ctx.ComponentFactories.Add(t => t == typeof(Microsoft.AspNetCore.Components.Routing.Router), _ => new PathRouter());
+        var cut = _ctx.Render<Routes>();
+        S<NavigationManager>().NavigateTo("/stats");
+        cut.WaitForAssertion(() => Assert.Contains("Statistiche rotte", cut.Markup), TimeSpan.FromSeconds(10));
+        S<NavigationManager>().NavigateTo("/settings");
+        cut.WaitForAssertion(() => Assert.Contains("Reindicizza", cut.Markup), TimeSpan.FromSeconds(10));
+    }
+
+    private sealed class Failing : ComponentBase
+    {
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder b) =>
+            throw new InvalidOperationException("Statistiche rotte");
+    }
+
+    /// <summary>Router's route table reads every type of the App assembly, WPF ones included (absent here); this
+    /// renders Found again on each navigation as Router does, with a failing page at /stats and Settings elsewhere.</summary>
+    private sealed class PathRouter : ComponentBase
+    {
+        [Inject] private NavigationManager Nav { get; set; } = null!;
+        [Parameter] public Assembly? AppAssembly { get; set; }
+        [Parameter] public IEnumerable<Assembly>? AdditionalAssemblies { get; set; }
+        [Parameter] public RenderFragment<RouteData> Found { get; set; } = null!;
+        [Parameter] public RenderFragment? NotFound { get; set; }
+        protected override void OnInitialized() => Nav.LocationChanged += (_, _) => InvokeAsync(StateHasChanged);
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder b) =>
+            b.AddContent(0, Found(new RouteData(Nav.Uri.EndsWith("/stats") ? typeof(Failing) : typeof(Settings), new Dictionary<string, object?>())));
+    }
+
+    [Fact]
     public void UnlockDialog_sets_the_password_first_then_refuses_a_wrong_one_and_an_empty_one()
     {
         var cut = _ctx.Render<UnlockDialog>();

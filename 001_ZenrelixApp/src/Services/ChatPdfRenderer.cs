@@ -96,6 +96,20 @@ public sealed class ChatPdfRenderer : IChatPdfRenderer, IDisposable
         // return here immediately.
         if (_wv?.CoreWebView2 is not null) return;
 
+        var wwwRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot");
+        // The exception propagates out of RenderAsync, and SavePdfAsync turns it into the "Errore
+        // nella generazione del PDF" message.
+        if (!Directory.Exists(wwwRoot))
+        {
+            // Senza asset lato-app la mappatura appassets.local, e quindi il CSS d'impaginazione, falliscono:
+            // l'errore si propaga a "Errore nella generazione del PDF". In Debug questi asset vengono
+            // materializzati da Zenrelix.App.csproj (target MaterializeWwwrootForDebug).
+            throw new DirectoryNotFoundException(
+                $"Asset web non materializzati in '{wwwRoot}'. Senza, la mappatura di appassets.local fallisce e " +
+                "ogni export PDF offscreen va in errore. In Debug li copia il target MaterializeWwwrootForDebug di " +
+                "Zenrelix.App.csproj: ricompila Zenrelix.App.");
+        }
+
         // The window is shown far off-screen (820×1160), with no activation and no taskbar entry,
         // so the control is hosted without the user seeing it.
         _host = new Window
@@ -116,19 +130,6 @@ public sealed class ChatPdfRenderer : IChatPdfRenderer, IDisposable
         _host.Show();
         await _wv.EnsureCoreWebView2Async();
 
-        var wwwRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot");
-        // The exception propagates out of RenderAsync, and SavePdfAsync turns it into the "Errore
-        // nella generazione del PDF" message.
-        if (!Directory.Exists(wwwRoot))
-        {
-            // Senza asset lato-app la mappatura appassets.local, e quindi il CSS d'impaginazione, falliscono:
-            // l'errore si propaga a "Errore nella generazione del PDF". In Debug questi asset vengono
-            // materializzati da Zenrelix.App.csproj (target MaterializeWwwrootForDebug).
-            throw new DirectoryNotFoundException(
-                $"Asset web non materializzati in '{wwwRoot}'. Senza, la mappatura di appassets.local fallisce e " +
-                "ogni export PDF offscreen va in errore. In Debug li copia il target MaterializeWwwrootForDebug di " +
-                "Zenrelix.App.csproj: ricompila Zenrelix.App.");
-        }
         _wv.CoreWebView2.SetVirtualHostNameToFolderMapping(
             "appassets.local", wwwRoot, CoreWebView2HostResourceAccessKind.Allow);
     }

@@ -74,7 +74,7 @@ public sealed class DesktopLauncher : ILauncher
         {
             // UseShellExecute makes the shell open the URL with its associated handler. Any
             // failure is swallowed.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
         }
         catch { /* nessun browser associato */ }
         return Task.CompletedTask;

@@ -173,7 +173,7 @@ public sealed class IngestionService
         var kbId = Slugify(kbName);
         // This is a UTC timestamp with a literal 'Z' and second precision, passed to the package
         // as its creation time.
-        var nowUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        var nowUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
         // The temp package name gets a GUID in "N" format (32 hex digits, no hyphens), so
         // concurrent imports never share an output file. The file is deleted on every exit path,
         // after import or after a failed build.

@@ -62,6 +62,7 @@ public sealed class KbLoader : IDisposable
             try
             {
                 Progress = KbLoadProgress.Empty;
+                Error = null;
                 Status = KbStatus.DownloadingModel;
                 Changed?.Invoke();
 

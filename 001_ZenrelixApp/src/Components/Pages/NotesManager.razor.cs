@@ -245,10 +245,12 @@ public class NotesManager : ComponentBase, IDisposable
 
     private async Task LoadAsync()
     {
-        _groups.Clear();
         // Only notes that are both local and not manual are listed, and _total counts this
         // filtered set, not every document.
         var all = (await Backend.GetDocumentsAsync()).Where(d => d.IsLocal && !d.IsManual).ToList();
+        // Cleared only once the documents are in, so two overlapping loads never both append and a
+        // failed fetch leaves the list and its count as they were.
+        _groups.Clear();
         _total = all.Count;
         // Areas are grouped without regard to case, so "rete" and "Rete" form one group whose key
         // is whichever spelling comes first. A blank or whitespace area falls into "Senza area",
@@ -315,9 +317,9 @@ public class NotesManager : ComponentBase, IDisposable
     /// </summary>
     private async void OnChanged()
     {
-        // The render goes through InvokeAsync so it runs on the component's dispatcher whatever
-        // thread raised the event.
-        try { await LoadAsync(); await InvokeAsync(StateHasChanged); } catch { }
+        // The load and the render go through InvokeAsync so they run on the component's dispatcher
+        // whatever thread raised the event.
+        try { await InvokeAsync(LoadAsync); await InvokeAsync(StateHasChanged); } catch { }
     }
 
     /// <summary>

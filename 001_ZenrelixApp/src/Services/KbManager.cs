@@ -105,7 +105,7 @@ public sealed class KbManager
         while (File.Exists(path)) path = Path.Combine(dir, $"{slug}-{n++}.md");
 
         var sb = new StringBuilder();
-        sb.Append("---\n").Append("title: ").Append(title).Append('\n');
+        sb.Append("---\n").Append(MdFrontmatter.Line("title", title));
         if (!string.IsNullOrEmpty(area)) sb.Append("area: ").Append(area).Append('\n');
         if (!string.IsNullOrEmpty(tipo)) sb.Append("tipo: ").Append(tipo).Append('\n');
         sb.Append("---\n\n").Append(body.TrimEnd()).Append('\n');
@@ -139,7 +139,7 @@ public sealed class KbManager
             area = (area ?? "").Trim();
             tipo = (tipo ?? "").Trim();
             var sb = new StringBuilder();
-            sb.Append("---\n").Append("title: ").Append(title).Append('\n');
+            sb.Append("---\n").Append(MdFrontmatter.Line("title", title));
             if (!string.IsNullOrEmpty(area)) sb.Append("area: ").Append(area).Append('\n');
             if (!string.IsNullOrEmpty(tipo)) sb.Append("tipo: ").Append(tipo).Append('\n');
             sb.Append("---\n\n").Append(body.TrimEnd()).Append('\n');

@@ -133,7 +133,7 @@ public static class LlmFrontmatterEnricher
         // Chiavi title/area/tipo/tags
         var sb = new StringBuilder();
         sb.Append("---\n");
-        sb.Append("title: ").Append(Sanitize(title)).Append('\n');
+        sb.Append(MdFrontmatter.Line("title", Sanitize(title)));
         if (!string.IsNullOrWhiteSpace(area)) sb.Append("area: ").Append(Sanitize(area)).Append('\n');
         sb.Append("tipo: ").Append(Sanitize(tipo)).Append('\n');
         if (!string.IsNullOrWhiteSpace(tags)) sb.Append("tags: ").Append(Sanitize(tags)).Append('\n');

@@ -65,6 +65,9 @@ public class LocalNotesTests
             Directory.GetFiles(Path.GetDirectoryName(data)!, "*.md", SearchOption.AllDirectories)
                 .Select(f => Path.GetRelativePath(data, f).Replace('\\', '/')).Order());
         Assert.False(await kb.DeleteNoteAsync("manca"));
+        // A title with ':' or '#' reads back whole.
+        await kb.SaveNoteAsync("Pompa: guasti #2", null, null, "x");
+        Assert.Contains(loader.Kb!.Documents, d => d.Title == "Pompa: guasti #2");
 
         var empty = KbFolder.Make(("manuali/guida.pdf", "%PDF-1.4"));
         config.DataDir = empty;

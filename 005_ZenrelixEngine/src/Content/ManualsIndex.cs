@@ -55,7 +55,7 @@ public static class ManualsIndex
                 // For example "manuali/audio/x.pdf" becomes "audio/x.pdf" and "note/y.pdf" becomes
                 // "../note/y.pdf", both relative to the catalog's folder; each segment is
                 // percent-encoded, so spaces or parentheses in a name keep the link whole.
-                string directLink = string.Join("/", LinkFromManualiDir(d.RelativePath).Split('/').Select(Uri.EscapeDataString));
+                string directLink = Rendering.KbFileUrls.EscapePath(LinkFromManualiDir(d.RelativePath));
                 sb.Append("| ").Append(Escape(d.Title))
                     .Append(" | ").Append(Escape(d.Tipo ?? "manuale"))
                     .Append(" | [").Append(Escape(Path.GetFileName(d.RelativePath)))

@@ -24,7 +24,7 @@ public static class KbPackage
     public const string IndexDirName = ".zenrelix-index";
 
     /// <summary>Cartelle della base dati escluse dall'inventario dei file.</summary>
-    private static readonly string[] IgnoredSegments = { ".obsidian", ".claude", ".git", "templates", "ingestion", ".zenrelix-index" };
+    private static readonly string[] IgnoredSegments = { ".obsidian", ".claude", ".git", "templates", "ingestion", IndexDirName };
 
     private static readonly JsonSerializerOptions Json = new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 

@@ -48,7 +48,7 @@ public static class KbStore
             // The new state is written before the legacy file is deleted, so a failed delete
             // leaves a readable state on the next call.
             WriteState(dataDir, migrated);
-            try { File.Delete(Path.Combine(dataDir, ".zenrelix-state.json")); } catch { }
+            try { File.Delete(Path.Combine(dataDir, KbPackage.StateFileName)); } catch { }
             return migrated;
         }
         return InstalledPackages.Empty;
@@ -341,7 +341,6 @@ public static class KbStore
     private static void ExtractFilesInto(string pkgFile, string dataDir, string installRoot, KbManifest manifest)
     {
         using var zip = ZipFile.OpenRead(pkgFile);
-        const string prefix = "files/";
         var listed = manifest.Files.Select(f => f.Path).ToHashSet(StringComparer.Ordinal);
         var baseRel = Path.Combine(dataDir, installRoot.Replace('/', Path.DirectorySeparatorChar));
         // An empty combined path resolves to the current directory; trimming the trailing
@@ -349,9 +348,9 @@ public static class KbStore
         var baseDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(baseRel.Length == 0 ? "." : baseRel));
         foreach (var entry in zip.Entries)
         {
-            if (!entry.FullName.StartsWith(prefix, StringComparison.Ordinal) || entry.FullName.EndsWith('/'))
+            if (!entry.FullName.StartsWith(KbPackage.FilesPrefix, StringComparison.Ordinal) || entry.FullName.EndsWith('/'))
                 continue;
-            var rel = entry.FullName[prefix.Length..];
+            var rel = entry.FullName[KbPackage.FilesPrefix.Length..];
             // Only entries the manifest lists, and so validated, are extracted.
             if (!listed.Contains(rel)) continue;
             var dest = Path.GetFullPath(Path.Combine(baseDir, rel.Replace('/', Path.DirectorySeparatorChar)));
@@ -372,7 +371,7 @@ public static class KbStore
     /// che nessun package restante referenzia.
     private static void PruneOrphanSidecars(string dataDir, IReadOnlyList<InstalledPackage> remaining)
     {
-        var indexDir = Path.Combine(dataDir, ".zenrelix-index");
+        var indexDir = Path.Combine(dataDir, KbPackage.IndexDirName);
         if (!Directory.Exists(indexDir)) return;
         var wanted = new HashSet<string>(
             remaining.SelectMany(p => p.Files.Select(f => f.Sha256)), StringComparer.OrdinalIgnoreCase);

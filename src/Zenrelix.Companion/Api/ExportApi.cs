@@ -13,8 +13,6 @@ namespace Zenrelix.Companion.Api;
 /// </summary>
 public static class ExportApi
 {
-    private const string MermaidJsUrl = "https://appassets.local/js/mermaid.min.js";
-
     public static void Map(WebApplication app)
     {
         app.MapGet("/api/export/chat-pdf", async (string conv, string title, IChatStore store, IChatPdfRenderer renderer, KbImageIndex images) =>
@@ -34,7 +32,7 @@ public static class ExportApi
 
             // Warm the image index once before the (synchronous) build call.
             await images.EnsureLoadedAsync();
-            var html = ChatExportHtml.Build(heading, turns, MermaidJsUrl, images, ChatExportHtml.OffscreenFileUrl);
+            var html = ChatExportHtml.Build(heading, turns, ChatExportHtml.OffscreenMermaidSrc, images, ChatExportHtml.OffscreenFileUrl);
             byte[] pdf;
             try
             {

@@ -18,7 +18,7 @@ public static class KbApi
         g.MapGet("/search", async (IKbBackend b, string q, string? mode, bool? manuals, int? limit) =>
         {
             // Every data endpoint answers 503 until the backend reports Ready.
-            if (!await ReadyAsync(b)) return Results.StatusCode(503);
+            if (!await ReadyAsync(b)) return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
             // A missing or unrecognised mode leaves m at the enum's default value instead of
             // failing the request.
             Enum.TryParse<KbSearchMode>(mode, true, out var m);
@@ -28,26 +28,26 @@ public static class KbApi
 
         g.MapGet("/doc", async (IKbBackend b, string slug) =>
         {
-            if (!await ReadyAsync(b)) return Results.StatusCode(503);
+            if (!await ReadyAsync(b)) return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
             var doc = await b.GetDocumentAsync(slug);
             return doc is null ? Results.NotFound() : Results.Ok(doc);
         });
 
         g.MapGet("/docs", async (IKbBackend b) =>
         {
-            if (!await ReadyAsync(b)) return Results.StatusCode(503);
+            if (!await ReadyAsync(b)) return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
             return Results.Ok(await b.GetDocumentsAsync());
         });
 
         g.MapGet("/nav", async (IKbBackend b) =>
         {
-            if (!await ReadyAsync(b)) return Results.StatusCode(503);
+            if (!await ReadyAsync(b)) return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
             return Results.Ok(await b.GetNavAsync());
         });
 
         g.MapGet("/graph", async (IKbBackend b) =>
         {
-            if (!await ReadyAsync(b)) return Results.StatusCode(503);
+            if (!await ReadyAsync(b)) return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
             return Results.Ok(await b.GetKnowledgeGraphAsync());
         });
     }

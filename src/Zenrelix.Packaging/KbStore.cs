@@ -184,7 +184,7 @@ public static class KbStore
                                            StringComparer.OrdinalIgnoreCase);
         // Computed before the sidecar prune and so reports every file still on disk that no
         // remaining package lists, not only vectors.
-        var orphanVecs = KbPackage.EnumerateFiles(dataDir)
+        var preserved = KbPackage.EnumerateFiles(dataDir)
             .Select(f => f.Rel)
             .Where(rel => !pkgPaths.Contains(rel))
             .OrderBy(r => r, StringComparer.Ordinal)
@@ -195,7 +195,7 @@ public static class KbStore
         KbPackage.CleanEmptyDirs(dataDir);
         removed.Sort(StringComparer.Ordinal);
         missing.Sort(StringComparer.Ordinal);
-        return new KbUninstallResult(pkg.Version, removed, missing, orphanVecs);
+        return new KbUninstallResult(pkg.Version, removed, missing, preserved);
     }
 
     /// Scansione d'integrità globale: per ogni package il confronto

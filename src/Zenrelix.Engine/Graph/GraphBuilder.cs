@@ -166,7 +166,7 @@ public static class GraphBuilder
             if (e.IsManual) continue;
             // The sum buffer is fixed at 384 dimensions. A longer vector is cut to 384, and a
             // shorter one fills only its leading slots.
-            if (!accum.TryGetValue(e.Slug, out var cur)) accum[e.Slug] = cur = (new double[384], 0);
+            if (!accum.TryGetValue(e.Slug, out var cur)) accum[e.Slug] = cur = (new double[EmbeddingModel.Dimension], 0);
             int dim = Math.Min(cur.Sum.Length, e.Vector.Length);
             for (int i = 0; i < dim; i++) cur.Sum[i] += e.Vector[i];
             accum[e.Slug] = (cur.Sum, cur.N + 1);

@@ -93,7 +93,7 @@ public sealed partial class MarkdownRenderer
             var broken = resolved is null;
             // An unresolved link still gets a deep link using its raw text, marked broken.
             resolved ??= href;
-            var deepLink = "https://appassets.local/__note?name=" + Uri.EscapeDataString(resolved.Trim())
+            var deepLink = $"https://{HtmlTemplate.VirtualHost}/__note?name=" + Uri.EscapeDataString(resolved.Trim())
                 + (fragment.Length > 0 ? "&anchor=" + Uri.EscapeDataString(fragment) : "");
             var title = broken ? " title=\"Nota non trovata\"" : "";
             // The replacement rewrites only the opening of the tag; the remaining attributes and

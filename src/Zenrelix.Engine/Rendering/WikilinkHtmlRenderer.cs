@@ -9,7 +9,7 @@ public sealed class WikilinkHtmlRenderer : HtmlObjectRenderer<WikilinkInline>
     protected override void Write(HtmlRenderer renderer, WikilinkInline link)
     {
         // Unresolved links fall back to LookupName, the stripped name, unlike the resolver input.
-        var deepLink = "https://appassets.local/__note?name=" + Uri.EscapeDataString(link.ResolvedSlug ?? link.LookupName);
+        var deepLink = $"https://{HtmlTemplate.VirtualHost}/__note?name=" + Uri.EscapeDataString(link.ResolvedSlug ?? link.LookupName);
         renderer.Write("<a class=\"")
                 .Write(link.IsBroken ? "wikilink broken" : "wikilink")
                 .Write("\" href=\"")

@@ -64,7 +64,7 @@ public sealed partial class FolderDocumentSource : IDocumentSource
         {
             // Same pairing key as for PDFs: an image pairs with a page in its own folder whose
             // image-source names its file name.
-            var proxies = IndexProxies(docs, d => Frontmatter.GetString(d.Frontmatter, "image-source"));
+            var proxies = IndexProxies(docs, d => Frontmatter.GetString(d.Frontmatter, Zenrelix.Engine.Ingestion.ProxyPairing.ImageSourceKey));
             foreach (var (file, rel) in pendingImages)
             {
                 // Without a proxy, the lookup leaves proxy null, and LoadImage falls back to the

@@ -97,7 +97,7 @@ public sealed class ChatService
     /// vettoriale restituisce solo i k pezzi più simili, mai l'elenco completo.
     /// Qui si elencano tutti i manuali in catalogo, raggruppati per area.
     public Microsoft.Extensions.AI.AITool CreateManualsTool() =>
-        Microsoft.Extensions.AI.AIFunctionFactory.Create((Func<string>)(() =>
+        Microsoft.Extensions.AI.AIFunctionFactory.Create(() =>
         {
             // An empty catalogue returns a plain sentence rather than an empty string, so the
             // model still gets a clear answer to relay.
@@ -116,7 +116,7 @@ public sealed class ChatService
                       .Append(" (slug: ").Append(m.Slug).Append(")\n");
             }
             return sb.ToString();
-        }), "list_manuals", "Elenca i manuali (PDF) disponibili nella knowledge base, raggruppati per area.");
+        }, "list_manuals", "Elenca i manuali (PDF) disponibili nella knowledge base, raggruppati per area.");
 
     /// Crea il tool di ricerca per UNA generazione. includeManuals decide
     /// se interrogare anche i PDF dei manuali.

@@ -267,8 +267,7 @@ public static class ProxyPairing
     private static string NormFile(string source)
     {
         // Path separators in the reference are dropped, e.g. ` sub/X.png ` becomes `X.png`.
-        var t = source.Trim();
-        return FileNameOf(t);
+        return FileNameOf(source.Trim());
     }
 
 }

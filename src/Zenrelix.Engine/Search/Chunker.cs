@@ -217,8 +217,7 @@ public static partial class Chunker
     private static string CleanInline(string text)
     {
         // Tags become a space, not nothing, so words on either side stay separate.
-        var t = HtmlTag().Replace(text, " ");
-        return MultiSpace().Replace(t, " ");
+        return MultiSpace().Replace(HtmlTag().Replace(text, " "), " ");
     }
 
     [GeneratedRegex(@"^#{1,6}\s+(.+)$")]

@@ -79,19 +79,19 @@ public sealed class WikilinkInlineParser : InlineParser
 
         // Split off the optional "#Heading" anchor.
         string? anchor = null;
-        var nameLookup = targetPart;
+        var target = targetPart;
         var hash = targetPart.IndexOf('#');
         if (hash >= 0)
         {
             anchor = targetPart[(hash + 1)..].Trim();
             // Anchor splits at the first "#": "Note#A#B" gives name "Note" and anchor "A#B".
-            nameLookup = targetPart[..hash];
+            target = targetPart[..hash];
         }
 
-        nameLookup = nameLookup.Trim();
+        target = target.Trim();
 
         // Strip a leading path / .md extension from the lookup name.
-        var lookupName = nameLookup;
+        var lookupName = target;
         var slash = lookupName.LastIndexOfAny(['/', '\\']);
         if (slash >= 0)
             lookupName = lookupName[(slash + 1)..];
@@ -107,7 +107,7 @@ public sealed class WikilinkInlineParser : InlineParser
 
         // The resolver receives the trimmed name with folder and ".md" kept, not the stripped
         // lookupName.
-        var slug = string.IsNullOrEmpty(nameLookup) ? null : _resolver.Resolve(nameLookup);
+        var slug = string.IsNullOrEmpty(target) ? null : _resolver.Resolve(target);
 
         // Consume the closing "]]".
         slice.Start = closeIndex + 2;

@@ -45,7 +45,7 @@ namespace Zenrelix.Ui.Services
         /// This overload uses the bundled mermaid script URL.
         /// </summary>
         public static string Build(string title, string bodyHtml)
-            => Build(title, bodyHtml, "https://appassets.local/js/mermaid.min.js");
+            => Build(title, bodyHtml, ChatExportHtml.OffscreenMermaidSrc);
 
         public static string Build(string title, string bodyHtml, string mermaidSrc)
         {

@@ -552,7 +552,7 @@ public class Chat : ComponentBase, IDisposable
         // Printing happens in the live page, so a relative script path and the normal file-URL
         // mapping are enough.
         var html = ChatExportHtml.Build(CurrentTitle, ExportTurns(),
-            "/js/mermaid.min.js", Images, Urls.ToFileUrl);
+            ChatExportHtml.SameOriginMermaidSrc, Images, Urls.ToFileUrl);
         try { await JS.InvokeVoidAsync("zenrelix.printHtml", html); } catch { /* annullata */ }
     }
 
@@ -569,7 +569,7 @@ public class Chat : ComponentBase, IDisposable
             // The PDF is rendered off-DOM, so mermaid and file URLs use the in-app asset host and
             // ChatExportHtml.OffscreenFileUrl instead of the relative paths used for printing.
             var html = ChatExportHtml.Build(CurrentTitle, ExportTurns(),
-                "https://appassets.local/js/mermaid.min.js", Images, ChatExportHtml.OffscreenFileUrl);
+                ChatExportHtml.OffscreenMermaidSrc, Images, ChatExportHtml.OffscreenFileUrl);
             var result = await Exporter.SavePdfAsync(CurrentTitle, html);
             try { await JS.InvokeVoidAsync("zenrelix.toast", result); } catch { }
         }

@@ -32,11 +32,9 @@ namespace Zenrelix.Ui.Services
             // An empty slug is ignored. Empty route and label are passed as null, and no anchor is
             // passed.
             if (string.IsNullOrEmpty(slug)) return;
-            var r = route;
-            var lb = label;
             await _reader.OpenNoteAsync(slug, null,
-                string.IsNullOrEmpty(r) ? null : r,
-                string.IsNullOrEmpty(lb) ? null : lb);
+                string.IsNullOrEmpty(route) ? null : route,
+                string.IsNullOrEmpty(label) ? null : label);
         }
 
         /// <summary>

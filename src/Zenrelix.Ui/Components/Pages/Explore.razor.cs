@@ -42,7 +42,7 @@ public class Explore : ComponentBase, IDisposable
         builder.AddComponentParameter(5, "Types", _typeChips);
         builder.AddComponentParameter(6, "Title", _title);
         builder.AddComponentParameter(7, "TitleChanged", EventCallback.Factory.Create<string>(this, OnTitleChanged));
-        builder.AddComponentParameter(8, "Active", (IReadOnlySet<string>)_active);
+        builder.AddComponentParameter(8, "Active", _active);
         builder.AddComponentParameter(9, "ActiveChanged", EventCallback.Factory.Create<IReadOnlySet<string>>(this, OnActiveChanged));
         builder.AddComponentParameter(10, "Placeholder", "Filtra le note per titolo…");
         builder.CloseComponent();

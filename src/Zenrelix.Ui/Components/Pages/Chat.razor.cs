@@ -343,11 +343,11 @@ public class Chat : ComponentBase, IDisposable
                 {
                     builder.OpenElement(157, "div");
                     builder.AddAttribute(158, "class", "msg-images");
-                    foreach (var x in t.AttachedImages)
+                    foreach (var img in t.AttachedImages)
                     {
                         builder.OpenElement(159, "img");
                         builder.AddAttribute(160, "class", "msg-image");
-                        builder.AddAttribute(161, "src", "data:" + x.MediaType + ";base64," + x.Base64);
+                        builder.AddAttribute(161, "src", "data:" + img.MediaType + ";base64," + img.Base64);
                         builder.AddAttribute(162, "alt", "immagine");
                         builder.CloseElement();
                     }

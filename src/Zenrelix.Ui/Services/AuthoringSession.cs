@@ -126,13 +126,13 @@ public sealed class AuthoringSession : IAuthoringSession
         {
             var client = _llm.Create();
             var sink = new CitationCollector();
-            var tools = authoring.CreateSearchTool(includeManuals: false, sink);
+            var searchTool = authoring.CreateSearchTool(includeManuals: false, sink);
             var messages = authoring.BuildProposalMessages(transcript).ToList();
             var options = new ChatOptions
             {
                 ModelId = _llm.Model,
                 MaxOutputTokens = _llm.MaxOutputTokens,
-                Tools = new List<AITool> { tools },
+                Tools = new List<AITool> { searchTool },
             };
             raw = (await client.GetResponseAsync(messages, options)).Text ?? "";
         }
@@ -215,7 +215,7 @@ public sealed class AuthoringSession : IAuthoringSession
             var client = _llm.Create();
 
             var sink = new CitationCollector();
-            var kbTools = authoring.CreateSearchTool(includeManuals: true, sink);
+            var searchTool = authoring.CreateSearchTool(includeManuals: true, sink);
 
             // The model may call this tool during streaming, possibly more than once. The callback
             // only copies the fields and sets flags. Markdown rendering is deferred to the
@@ -269,7 +269,7 @@ public sealed class AuthoringSession : IAuthoringSession
             {
                 ModelId = _llm.Model,
                 MaxOutputTokens = _llm.MaxOutputTokens,
-                Tools = new List<AITool> { writeTool, kbTools, authoring.CreateManualsTool() },
+                Tools = new List<AITool> { writeTool, searchTool, authoring.CreateManualsTool() },
             };
 
             _cts = cts = new CancellationTokenSource();

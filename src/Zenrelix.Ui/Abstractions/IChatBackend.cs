@@ -3,12 +3,12 @@ using Zenrelix.Engine.Ai;
 namespace Zenrelix.Ui.Abstractions;
 
     /// <summary>
-    /// Chat backend contract (spec §3.3, §5.4; sec. 10.6 §2.5).
+    /// Chat backend contract.
     /// Chat and authoring use the same agentic pipeline. The UI does
     /// not consume tokens directly: a backend wraps its concrete
     /// <see cref="ChatService"/>/<see cref="AuthoringService"/> (in Win,
     /// singletons with the same envelope as <c>WeaviateSearchBackend</c>) in an
-    /// <c>IAuthoringSession</c>, which the page subscribes to (spec §2.5.5).
+    /// <c>IAuthoringSession</c>, which the page subscribes to.
     /// </summary>
     public interface IChatBackend
     {

@@ -2,11 +2,10 @@ namespace Zenrelix.Ui.Abstractions;
 
     /// <summary>
     /// Document card: area/type index item, favorite and recent sidebar
-    /// element — one shape for modals and panels (sec. 10.6 §2.2, §2.3, §2.8).
+    /// element — one shape for modals and panels.
     /// <paramref name="Excerpt"/> is the search snippet when available.
     /// When <paramref name="IsLocal"/>, <paramref name="Slug"/> carries the
-    /// <c>local/</c> prefix and the markdown page accepts it
-    /// (sec. 10.6 §10.4).
+    /// <c>local/</c> prefix and the markdown page accepts it.
     /// </summary>
     public sealed record KbDocCard(
         string Slug,

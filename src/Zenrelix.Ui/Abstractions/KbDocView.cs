@@ -2,7 +2,7 @@ namespace Zenrelix.Ui.Abstractions;
 
     /// <summary>
     /// Document-view payload. <paramref name="Html"/> is <b>safe finished
-    /// HTML</b> (sanitized already inside the C# backends — spec §7.2).
+    /// HTML</b> (sanitized already inside the C# backends).
     /// When <paramref name="IsPdf"/>, <paramref name="PdfUrl"/> points to the
     /// proxy URL that serves the file. <paramref name="IsLocal"/> marks notes
     /// from the user's private archive.
@@ -12,8 +12,8 @@ namespace Zenrelix.Ui.Abstractions;
         string? ProxySlug = null, string? DrawingSlug = null);
 
     /// <summary>
-    /// Editable source of a note for the AI authoring loop (spec §3.5
-    /// sec. 10.6 §2.5.5). Backends with authoring hand a complete note to the
+    /// Editable source of a note for the AI authoring loop.
+    /// Backends with authoring hand a complete note to the
     /// modal: area, type and body. IsLocal marks notes from the
     /// user's private archive.
     /// </summary>

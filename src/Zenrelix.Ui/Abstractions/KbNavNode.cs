@@ -1,7 +1,7 @@
 namespace Zenrelix.Ui.Abstractions;
 
     /// <summary>
-    /// Navigation tree node (spec §3.3). For a group, <paramref name="Slug"/> is
+    /// Navigation tree node. For a group, <paramref name="Slug"/> is
     /// the index anchor and <paramref name="Children"/> the entries; for an entry,
     /// <paramref name="Slug"/> is the document slug and
     /// <paramref name="Children"/> is empty. Built by the backend

@@ -1,7 +1,7 @@
 namespace Zenrelix.Ui.Abstractions;
 
     /// <summary>
-    /// Search dropdown row (spec §3.3 §4.4). Return of <c>ISearchBackend.SearchAsync</c>.
+    /// Search dropdown row. Return of <c>ISearchBackend.SearchAsync</c>.
     /// <paramref name="SnippetHtml"/> is <b>protected HTML</b>
     /// (<c>Highlighter.Markup</c> already applies the bold <c>&lt;mark&gt;</c> for
     /// matched terms and protects artifacts); the UI renders it with

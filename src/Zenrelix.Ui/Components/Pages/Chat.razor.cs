@@ -343,11 +343,11 @@ public class Chat : ComponentBase, IDisposable
                 {
                     builder.OpenElement(157, "div");
                     builder.AddAttribute(158, "class", "msg-images");
-                    foreach (var x in t.AttachedImages)
+                    foreach (var img in t.AttachedImages)
                     {
                         builder.OpenElement(159, "img");
                         builder.AddAttribute(160, "class", "msg-image");
-                        builder.AddAttribute(161, "src", "data:" + x.MediaType + ";base64," + x.Base64);
+                        builder.AddAttribute(161, "src", "data:" + img.MediaType + ";base64," + img.Base64);
                         builder.AddAttribute(162, "alt", "immagine");
                         builder.CloseElement();
                     }
@@ -552,7 +552,7 @@ public class Chat : ComponentBase, IDisposable
         // Printing happens in the live page, so a relative script path and the normal file-URL
         // mapping are enough.
         var html = ChatExportHtml.Build(CurrentTitle, ExportTurns(),
-            "/js/mermaid.min.js", Images, Urls.ToFileUrl);
+            ChatExportHtml.SameOriginMermaidSrc, Images, Urls.ToFileUrl);
         try { await JS.InvokeVoidAsync("zenrelix.printHtml", html); } catch { /* annullata */ }
     }
 
@@ -569,7 +569,7 @@ public class Chat : ComponentBase, IDisposable
             // The PDF is rendered off-DOM, so mermaid and file URLs use the in-app asset host and
             // ChatExportHtml.OffscreenFileUrl instead of the relative paths used for printing.
             var html = ChatExportHtml.Build(CurrentTitle, ExportTurns(),
-                "https://appassets.local/js/mermaid.min.js", Images, ChatExportHtml.OffscreenFileUrl);
+                ChatExportHtml.OffscreenMermaidSrc, Images, ChatExportHtml.OffscreenFileUrl);
             var result = await Exporter.SavePdfAsync(CurrentTitle, html);
             try { await JS.InvokeVoidAsync("zenrelix.toast", result); } catch { }
         }

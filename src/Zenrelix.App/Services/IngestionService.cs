@@ -67,15 +67,15 @@ public sealed class IngestionService
     public IngestionPreview Preview(string sourceDir)
     {
         var triage = FolderKbBuilder.Triage(sourceDir, overrides: null);
-        var excluded = new List<string>();
+        var notes = new List<string>();
         foreach (var doc in new FolderDocumentSource(sourceDir).Load())
         {
             // Markdown only, skipping <slug>.proxy.md companions paired by
             // their source= stamp.
             if (doc.Kind == DocKind.Markdown && ProxyPairing.PdfSourceOf(doc) is null)
-                excluded.Add(doc.RelativePath);
+                notes.Add(doc.RelativePath);
         }
-        return new IngestionPreview(excluded, triage);
+        return new IngestionPreview(notes, triage);
     }
 
     /// <summary>

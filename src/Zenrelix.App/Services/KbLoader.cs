@@ -87,10 +87,9 @@ public sealed class KbLoader : IDisposable
                 // The folder is remapped before loading so links point at the new library.
                 MapKbFiles(kbDir);
 
-                var modelForLegacy = resolvedModel;
                 // Il caricamento dura secondi: il modale mostra l'avanzamento.
                 var progress = new Progress<KbLoadProgress>(p => { Progress = p; Changed?.Invoke(); });
-                var kb = await Task.Run(() => KbContext.Load(kbDir, modelForLegacy, progress));
+                var kb = await Task.Run(() => KbContext.Load(kbDir, resolvedModel, progress));
                 // Una libreria senza documenti non è "pronta".
                 if (kb.Documents.Count == 0)
                 {

@@ -22,8 +22,8 @@ public static class KbWebView
             if (!uri.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) return;
             try
             {
-                var uri2 = new Uri(uri);
-                var rel = Uri.UnescapeDataString(uri2.AbsolutePath.TrimStart('/')).Replace('/', Path.DirectorySeparatorChar);
+                var requestUri = new Uri(uri);
+                var rel = Uri.UnescapeDataString(requestUri.AbsolutePath.TrimStart('/')).Replace('/', Path.DirectorySeparatorChar);
                 var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootProvider())) + Path.DirectorySeparatorChar;
                 var full = Path.GetFullPath(Path.Combine(root, rel));
                 // The resolved path must stay under the root, whose trailing separator keeps out a

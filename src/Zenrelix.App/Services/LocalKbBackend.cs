@@ -84,16 +84,16 @@ public sealed class LocalKbBackend : IKbBackend
         }
         var cards = DocListing.Visible(kb.Documents).Select(d =>
         {
-            var isUnrecognized = d.Kind == DocKind.Image;
-            var snippet = isUnrecognized ? d.RelativePath : (d.IsManual ? "Manuale PDF" : Snippet(kb, d));
-            // Applied again because unrecognized files show their relative path, which the Snippet
+            var isImage = d.Kind == DocKind.Image;
+            var snippet = isImage ? d.RelativePath : (d.IsManual ? "Manuale PDF" : Snippet(kb, d));
+            // Applied again because images show their relative path, which the Snippet
             // helper's own cut does not cover; a 200-char path becomes 180 chars plus an ellipsis.
             if (snippet.Length > 180) snippet = snippet[..180] + "…";
             return new KbDocCard(d.Slug, d.Title, d.Area, d.Tipo, d.IsManual, d.IsLocal, snippet,
-                isUnrecognized,                                          // non indicizzato né cercabile
+                isImage,                                                 // non indicizzato né cercabile
                 d.HasProxy,                                             // distingui quando hai già creato il proxy
-                isUnrecognized ? Zenrelix.Engine.Rendering.KbFileUrls.EscapePath(d.RelativePath) : null, // direttamente il file (non indicizzato)
-                isUnrecognized ? kb.ImageProxyBySlug.GetValueOrDefault(d.Slug) : null); // proxy dell'immagine, se c'è
+                isImage ? Zenrelix.Engine.Rendering.KbFileUrls.EscapePath(d.RelativePath) : null, // direttamente il file (non indicizzato)
+                isImage ? kb.ImageProxyBySlug.GetValueOrDefault(d.Slug) : null); // proxy dell'immagine, se c'è
         }).ToList();
         return Task.FromResult<IReadOnlyList<KbDocCard>>(cards);
     }

@@ -15,7 +15,7 @@ public sealed class KbManager
 
     public IReadOnlyList<InstalledPackage> InstalledPackages => KbStore.ReadState(DataDir).Packages;
 
-    /// <summary>Installa/aggiorna un package .khba e reindicizza.</summary>
+    /// <summary>Installa/aggiorna un package .khkbpkg e reindicizza.</summary>
     public async Task<string> ImportPackageAsync(string pkgPath)
     {
         KbInstallResult r = await Task.Run(() => KbStore.Install(pkgPath, DataDir));
@@ -177,7 +177,7 @@ public sealed class KbManager
         return true;
     }
 
-    /// <summary>Esporta le sole note/manuali locali (loose) di questo dispositivo in un .khba da ridistribuire (es. condividere le
+    /// <summary>Esporta le sole note/manuali locali (loose) di questo dispositivo in un .khkbpkg da ridistribuire (es. condividere le
     /// modifiche fatte su un manuale). Restituisce un riepilogo. Gira off-thread (il packaging enumera/copia).</summary>
     public async Task<string> ExportLocalNotesAsync(string outFile, string kbName)
     {

@@ -46,7 +46,7 @@ public sealed class LlmFactory : ILlmFactory
         {
             // Anthropic ignores the base URL and model; a missing key becomes an empty credential
             // and the failure shows up at call time.
-            client = new AnthropicClient((APIAuthentication)(key ?? "")).Messages;
+            client = new AnthropicClient(key ?? "").Messages;
         }
         else
         {

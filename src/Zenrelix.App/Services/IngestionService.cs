@@ -49,8 +49,8 @@ public sealed class IngestionService
         var dir = AppConfig.ResolveModelPath(_config.PendingArgs, _config);
         if (dir is null) return null;
         // Both files must be present. A directory holding only one of them counts as no model.
-        bool ok = System.IO.File.Exists(System.IO.Path.Combine(dir, "model.onnx"))
-               && System.IO.File.Exists(System.IO.Path.Combine(dir, "sentencepiece.bpe.model"));
+        bool ok = File.Exists(Path.Combine(dir, "model.onnx"))
+               && File.Exists(Path.Combine(dir, "sentencepiece.bpe.model"));
         return ok ? dir : null;
     }
 

@@ -99,7 +99,7 @@ public sealed class KbContext : IDisposable
         {
             // Cached vectors are keyed by file SHA-256 plus model key, so editing a file or
             // switching model recomputes its vectors, while a renamed file reuses them.
-            string cachePath = Path.Combine(Zenrelix.App.Services.AppConfig.LocalDir, "index-cache.sqlite");
+            string cachePath = Path.Combine(AppConfig.LocalDir, "index-cache.sqlite");
             using var cache = new IndexCache(cachePath);
             string modelKey = DocIndexer.CacheModel;
             string sidecarDir = Path.Combine(kbPath, ".zenrelix-index");
@@ -190,7 +190,7 @@ public sealed class KbContext : IDisposable
     /// </summary>
     private static long SafeLen(string path)
     {
-        try { return new System.IO.FileInfo(path).Length; }
+        try { return new FileInfo(path).Length; }
         catch { return 0; }
     }
 

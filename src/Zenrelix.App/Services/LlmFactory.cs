@@ -32,14 +32,14 @@ public sealed class LlmFactory : ILlmFactory
     /// Providers that need no key count as configured even if no key is stored.
     /// </summary>
     public bool IsConfigured => !AiCatalog.Info(_config.AiProvider).NeedsKey
-                                || Zenrelix.App.Services.SecureKeyStore.Has(_config.AiProvider);
+                                || SecureKeyStore.Has(_config.AiProvider);
 
     public IChatClient Create()
     {
         var p = _config.AiProvider;
         var info = AiCatalog.Info(p);
         var baseUrl = string.IsNullOrWhiteSpace(_config.AiBaseUrl) ? info.DefaultBaseUrl : _config.AiBaseUrl;
-        var key = info.NeedsKey ? Zenrelix.App.Services.SecureKeyStore.Load(p) : null;
+        var key = info.NeedsKey ? SecureKeyStore.Load(p) : null;
 
         IChatClient client;
         if (p == AiProvider.Anthropic)

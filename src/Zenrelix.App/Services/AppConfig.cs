@@ -127,7 +127,7 @@ public sealed class AppConfig
                 }
                 // Primo avvio della v1.2.0: la config non è ancora nella posizione nuova;
                 // si importa la vecchia, si spostano i dati e si salva subito qui.
-                if ((path != ConfigFilePath))
+                if (path != ConfigFilePath)
                 {
                     MigrateLegacyData(cfg);
                     cfg.Save();

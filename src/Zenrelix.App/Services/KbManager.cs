@@ -161,7 +161,7 @@ public sealed class KbManager
         if (!File.Exists(path)) return false;
         // A read-only file is treated as not deletable and reported as false, instead of having
         // its attribute cleared as the update and regenerate paths do.
-        if (((File.GetAttributes(path)) & FileAttributes.ReadOnly) != 0) return false;   // sola lettura: non eliminabile
+        if ((File.GetAttributes(path) & FileAttributes.ReadOnly) != 0) return false;   // sola lettura: non eliminabile
         File.Delete(path);
         try
         {

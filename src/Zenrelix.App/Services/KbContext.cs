@@ -68,7 +68,7 @@ public sealed class KbContext : IDisposable
     /// </summary>
     public static KbContext Load(string kbPath, string? modelPath, IProgress<KbLoadProgress>? progress = null)
     {
-        progress?.Report(new KbLoadProgress(KbLoadPhase.Preparing, 0, 0, 0, 0, null, false));
+        progress?.Report(KbLoadProgress.Empty);
 
         var source = new FolderDocumentSource(kbPath);
         var docs = source.Load();

@@ -173,7 +173,7 @@ public partial class Settings : ComponentBase, IDisposable
         // choosing another provider keeps any stored key.
         if (_webProvider == WebSearchProvider.Tavily && !string.IsNullOrWhiteSpace(_tavilyKey))
         {
-            SecureKeyStore.Save("tavily", _tavilyKey.Trim());
+            SecureKeyStore.Save(SecureKeyStore.TavilyKey, _tavilyKey.Trim());
             _tavilyKey = "";
         }
         Config.WebSearch = _webProvider;
@@ -181,14 +181,14 @@ public partial class Settings : ComponentBase, IDisposable
         _webStatus = _webProvider switch
         {
             WebSearchProvider.DuckDuckGo => "Salvato: DuckDuckGo attiva.",
-            WebSearchProvider.Tavily => SecureKeyStore.Has("tavily") ? "Salvato: Tavily attiva." : "Provider salvato. Inserisci la API key Tavily per attivarla.",
+            WebSearchProvider.Tavily => SecureKeyStore.Has(SecureKeyStore.TavilyKey) ? "Salvato: Tavily attiva." : "Provider salvato. Inserisci la API key Tavily per attivarla.",
             _ => "Ricerca web disabilitata.",
         };
     }
 
     private void ClearTavilyKey()
     {
-        SecureKeyStore.Clear("tavily");
+        SecureKeyStore.Clear(SecureKeyStore.TavilyKey);
         _webStatus = "Chiave Tavily rimossa.";
     }
 

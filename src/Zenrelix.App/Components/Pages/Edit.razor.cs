@@ -148,10 +148,10 @@ public partial class Edit : IDisposable
         // Render the note INSIDE the preview pane. Keyed on the draft html,
         // so it renders only when the preview actually changed — never on every keystroke
         // of the chat nor every transcript token.
-        string prevHtml = Session.Draft.DraftHtml.Value ?? "";
-        if (prevHtml.Length > 0 && prevHtml != _lastPreviewHtml)
+        string previewHtml = Session.Draft.DraftHtml.Value ?? "";
+        if (previewHtml.Length > 0 && previewHtml != _lastPreviewHtml)
         {
-            _lastPreviewHtml = prevHtml;
+            _lastPreviewHtml = previewHtml;
             try { await JS.InvokeVoidAsync("zenrelix.renderNoteInto", _previewEl); } catch { /* best effort */ }
         }
 

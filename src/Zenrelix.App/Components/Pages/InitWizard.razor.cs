@@ -57,13 +57,13 @@ public class InitWizard : ComponentBase
     /// ChildContent rather than rendered directly. Sequence numbers are fixed literals per source
     /// position; loops reuse the same numbers for each item, as Blazor's diffing expects.
     /// </summary>
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<EditGate>(0);
-        __builder.AddComponentParameter(1, "Block", true);
-        __builder.AddComponentParameter(2, "Label", "Per creare o aggiornare l'archivio serve la modalità modifica (sbloccala col lucchetto in alto).");
-        __builder.AddAttribute(3, "ChildContent", (RenderFragment)RenderWizard);
-        __builder.CloseComponent();
+        builder.OpenComponent<EditGate>(0);
+        builder.AddComponentParameter(1, "Block", true);
+        builder.AddComponentParameter(2, "Label", "Per creare o aggiornare l'archivio serve la modalità modifica (sbloccala col lucchetto in alto).");
+        builder.AddAttribute(3, "ChildContent", (RenderFragment)RenderWizard);
+        builder.CloseComponent();
     }
 
     /// <summary>

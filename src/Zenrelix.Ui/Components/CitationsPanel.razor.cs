@@ -28,31 +28,31 @@ public class CitationsPanel : ComponentBase
     [Inject] private IKbFileUrlProvider Urls { get; set; }
     [Inject] private KbImageIndex Images { get; set; }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "details");
-        __builder.AddAttribute(1, "class", "sources");
-        __builder.OpenElement(2, "summary");
-        __builder.AddAttribute(3, "class", "sources-head");
-        __builder.AddContent(4, Citations.Count);
-        __builder.AddContent(5, " ");
-        __builder.AddContent(6, Citations.Count == 1 ? "fonte consultata" : "fonti consultate");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(7, "\r\n    ");
-        __builder.OpenElement(8, "div");
-        __builder.AddAttribute(9, "class", "sources-list");
+        builder.OpenElement(0, "details");
+        builder.AddAttribute(1, "class", "sources");
+        builder.OpenElement(2, "summary");
+        builder.AddAttribute(3, "class", "sources-head");
+        builder.AddContent(4, Citations.Count);
+        builder.AddContent(5, " ");
+        builder.AddContent(6, Citations.Count == 1 ? "fonte consultata" : "fonti consultate");
+        builder.CloseElement();
+        builder.AddMarkupContent(7, "\r\n    ");
+        builder.OpenElement(8, "div");
+        builder.AddAttribute(9, "class", "sources-list");
         {
             foreach (var c in Citations)
             {
-                __builder.OpenElement(10, "button");
-                __builder.AddAttribute(11, "class", "source");
+                builder.OpenElement(10, "button");
+                builder.AddAttribute(11, "class", "source");
                 // Each button captures its own citation c, so the click hands back exactly the
                 // source shown, never the last one of the loop.
-                __builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnOpen.InvokeAsync(c)));
-                __builder.OpenElement(13, "span");
-                __builder.AddAttribute(14, "class", "source-n");
-                __builder.AddContent(15, c.Number);
-                __builder.CloseElement();
+                builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnOpen.InvokeAsync(c)));
+                builder.OpenElement(13, "span");
+                builder.AddAttribute(14, "class", "source-n");
+                builder.AddContent(15, c.Number);
+                builder.CloseElement();
                 // A thumbnail is looked up only for sources without a Url; web sources never get
                 // an image, even if an image exists for their slug.
                 string image = string.IsNullOrEmpty(c.Url)
@@ -62,57 +62,57 @@ public class CitationsPanel : ComponentBase
                 // keeps only number and text.
                 if (image != null)
                 {
-                    __builder.OpenElement(16, "img");
-                    __builder.AddAttribute(17, "class", "source-thumb");
+                    builder.OpenElement(16, "img");
+                    builder.AddAttribute(17, "class", "source-thumb");
                     // The image path is escaped before being turned into a file URL, so spaces or
                     // reserved characters in the file name do not break the src.
-                    __builder.AddAttribute(18, "src", Urls.ToFileUrl(KbFileUrls.EscapePath(image)));
-                    __builder.AddAttribute(19, "alt", c.Title);
-                    __builder.AddAttribute(20, "loading", "lazy");
-                    __builder.AddAttribute(21, "decoding", "async");
-                    __builder.CloseElement();
+                    builder.AddAttribute(18, "src", Urls.ToFileUrl(KbFileUrls.EscapePath(image)));
+                    builder.AddAttribute(19, "alt", c.Title);
+                    builder.AddAttribute(20, "loading", "lazy");
+                    builder.AddAttribute(21, "decoding", "async");
+                    builder.CloseElement();
                 }
 
-                __builder.OpenElement(22, "span");
-                __builder.AddAttribute(23, "class", "source-text");
-                __builder.OpenElement(24, "span");
-                __builder.AddAttribute(25, "class", "source-title");
-                __builder.AddContent(26, c.Title);
-                __builder.CloseElement();
+                builder.OpenElement(22, "span");
+                builder.AddAttribute(23, "class", "source-text");
+                builder.OpenElement(24, "span");
+                builder.AddAttribute(25, "class", "source-title");
+                builder.AddContent(26, c.Title);
+                builder.CloseElement();
                 // Only one provenance line is shown, in this priority: web host, then page number,
                 // then heading. A web source with a page shows only its host.
                 if (!string.IsNullOrEmpty(c.Url))
                 {
-                    __builder.OpenElement(27, "span");
-                    __builder.AddAttribute(28, "class", "source-heading");
-                    __builder.AddMarkupContent(29, "🌐 ");
-                    __builder.AddContent(30, HostOf(c.Url));
-                    __builder.CloseElement();
+                    builder.OpenElement(27, "span");
+                    builder.AddAttribute(28, "class", "source-heading");
+                    builder.AddMarkupContent(29, "🌐 ");
+                    builder.AddContent(30, HostOf(c.Url));
+                    builder.CloseElement();
                 }
                 else if (c.Page > 0)
                 {
-                    __builder.OpenElement(31, "span");
-                    __builder.AddAttribute(32, "class", "source-heading");
-                    __builder.AddContent(33, "pag. ");
-                    __builder.AddContent(34, c.Page);
-                    __builder.CloseElement();
+                    builder.OpenElement(31, "span");
+                    builder.AddAttribute(32, "class", "source-heading");
+                    builder.AddContent(33, "pag. ");
+                    builder.AddContent(34, c.Page);
+                    builder.CloseElement();
                 }
                 else if (!string.IsNullOrEmpty(c.Heading))
                 {
-                    __builder.OpenElement(35, "span");
-                    __builder.AddAttribute(36, "class", "source-heading");
-                    __builder.AddContent(37, c.Heading);
-                    __builder.CloseElement();
+                    builder.OpenElement(35, "span");
+                    builder.AddAttribute(36, "class", "source-heading");
+                    builder.AddContent(37, c.Heading);
+                    builder.CloseElement();
                 }
 
-                __builder.CloseElement();
+                builder.CloseElement();
 
-                __builder.CloseElement();
+                builder.CloseElement();
             }
         }
 
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <summary>Il dominio di una fonte di rete, che è tutto quanto ne mostra. Un Url non

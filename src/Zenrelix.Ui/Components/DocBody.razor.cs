@@ -24,7 +24,7 @@ public class DocBody : ComponentBase, IDisposable
     /// <summary>
     /// With no selected tab nothing at all is rendered, not even the empty frame.
     /// </summary>
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         var tab = State.Selected;
         if (tab is null)
@@ -34,43 +34,43 @@ public class DocBody : ComponentBase, IDisposable
         var drawing = State.ShowsDrawing(tab);
         var split = State.IsSplit(tab);
 
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "doc-body " + (split ? "split" : null));
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "doc-body " + (split ? "split" : null));
         // The iframe is always rendered and only hidden with display:none, so the PDF.js viewer
         // keeps its loaded document across tab switches instead of reloading.
-        __builder.OpenElement(2, "iframe");
-        __builder.AddAttribute(3, "class", "pdf-frame");
-        __builder.AddAttribute(4, "src", "pdfjs/web/viewer.html");
-        __builder.AddAttribute(5, "style", drawing ? null : "display:none");
-        __builder.AddElementReferenceCapture(6, __value => _pdfFrame = __value);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(7, "\n        ");
-        __builder.OpenElement(8, "div");
-        __builder.AddAttribute(9, "class", "tavola-split-handle");
-        __builder.AddAttribute(10, "style", split ? null : "display:none");
-        __builder.AddAttribute(11, "title", "Trascina per ridimensionare · doppio clic per reimpostare");
-        __builder.AddElementReferenceCapture(12, __value => _splitHandle = __value);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(13, "\n        ");
-        __builder.OpenElement(14, "div");
-        __builder.AddAttribute(15, "class", "note-scroll");
-        __builder.AddAttribute(16, "style", article ? null : "display:none");
-        __builder.OpenElement(17, "article");
-        __builder.AddAttribute(18, "class", "note");
+        builder.OpenElement(2, "iframe");
+        builder.AddAttribute(3, "class", "pdf-frame");
+        builder.AddAttribute(4, "src", "pdfjs/web/viewer.html");
+        builder.AddAttribute(5, "style", drawing ? null : "display:none");
+        builder.AddElementReferenceCapture(6, value => _pdfFrame = value);
+        builder.CloseElement();
+        builder.AddMarkupContent(7, "\n        ");
+        builder.OpenElement(8, "div");
+        builder.AddAttribute(9, "class", "tavola-split-handle");
+        builder.AddAttribute(10, "style", split ? null : "display:none");
+        builder.AddAttribute(11, "title", "Trascina per ridimensionare · doppio clic per reimpostare");
+        builder.AddElementReferenceCapture(12, value => _splitHandle = value);
+        builder.CloseElement();
+        builder.AddMarkupContent(13, "\n        ");
+        builder.OpenElement(14, "div");
+        builder.AddAttribute(15, "class", "note-scroll");
+        builder.AddAttribute(16, "style", article ? null : "display:none");
+        builder.OpenElement(17, "article");
+        builder.AddAttribute(18, "class", "note");
         // Keying the article by RenderKey makes Blazor rebuild it when the key changes, rather
         // than patching old markup the script has already altered.
-        __builder.SetKey(tab.RenderKey);
-        __builder.AddMarkupContent(19, tab.ArticleHtml);
-        __builder.CloseElement();
+        builder.SetKey(tab.RenderKey);
+        builder.AddMarkupContent(19, tab.ArticleHtml);
+        builder.CloseElement();
         // The local graph is shown only for a full-width article; in split view it is left out.
         if (article && !split)
         {
-            __builder.OpenComponent<LocalGraphPanel>(20);
-            __builder.CloseComponent();
+            builder.OpenComponent<LocalGraphPanel>(20);
+            builder.CloseComponent();
         }
 
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     protected override void OnInitialized() => State.Changed += OnChanged;

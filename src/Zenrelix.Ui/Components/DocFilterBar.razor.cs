@@ -46,70 +46,70 @@ public class DocFilterBar : ComponentBase
 
     private Task Reset() => ActiveChanged.InvokeAsync(new HashSet<string>());
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "docfilter");
-        __builder.OpenElement(2, "div");
-        __builder.AddAttribute(3, "class", "docfilter-search");
-        __builder.AddMarkupContent(4,
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "docfilter");
+        builder.OpenElement(2, "div");
+        builder.AddAttribute(3, "class", "docfilter-search");
+        builder.AddMarkupContent(4,
             "<span class=\"docfilter-ico\" aria-hidden=\"true\">⌕</span>\n        ");
-        __builder.OpenElement(5, "input");
-        __builder.AddAttribute(6, "class", "docfilter-input");
-        __builder.AddAttribute(7, "type", "text");
-        __builder.AddAttribute(8, "placeholder", Placeholder);
-        __builder.AddAttribute(9, "value", Title);
-        __builder.AddAttribute(10, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnTitleInput));
-        __builder.CloseElement();
+        builder.OpenElement(5, "input");
+        builder.AddAttribute(6, "class", "docfilter-input");
+        builder.AddAttribute(7, "type", "text");
+        builder.AddAttribute(8, "placeholder", Placeholder);
+        builder.AddAttribute(9, "value", Title);
+        builder.AddAttribute(10, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnTitleInput));
+        builder.CloseElement();
         // The clear button appears only when there is text to clear.
         if (!string.IsNullOrEmpty(Title))
         {
-            __builder.OpenElement(11, "button");
-            __builder.AddAttribute(12, "class", "docfilter-clear");
-            __builder.AddAttribute(13, "type", "button");
-            __builder.AddAttribute(14, "title", "Pulisci");
-            __builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ClearTitle));
-            __builder.AddMarkupContent(16, "×");
-            __builder.CloseElement();
+            builder.OpenElement(11, "button");
+            builder.AddAttribute(12, "class", "docfilter-clear");
+            builder.AddAttribute(13, "type", "button");
+            builder.AddAttribute(14, "title", "Pulisci");
+            builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ClearTitle));
+            builder.AddMarkupContent(16, "×");
+            builder.CloseElement();
         }
 
-        __builder.CloseElement();
+        builder.CloseElement();
         // With no type chips the whole pill row, including «Tutti», is left out.
         if (Types.Count > 0)
         {
-            __builder.OpenElement(17, "div");
-            __builder.AddAttribute(18, "class", "docfilter-types");
-            __builder.OpenElement(19, "button");
+            builder.OpenElement(17, "div");
+            builder.AddAttribute(18, "class", "docfilter-types");
+            builder.OpenElement(19, "button");
             // «Tutti» shows as active exactly when no type is selected.
-            __builder.AddAttribute(20, "class", "pill " + (Active.Count == 0 ? "active" : ""));
-            __builder.AddAttribute(21, "type", "button");
-            __builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Reset));
-            __builder.AddContent(23, "Tutti");
-            __builder.CloseElement();
+            builder.AddAttribute(20, "class", "pill " + (Active.Count == 0 ? "active" : ""));
+            builder.AddAttribute(21, "type", "button");
+            builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Reset));
+            builder.AddContent(23, "Tutti");
+            builder.CloseElement();
             foreach (var t in Types)
             {
-                __builder.OpenElement(24, "button");
-                __builder.AddAttribute(25, "class", "pill docfilter-pill " + (Active.Contains(t.Key) ? "active" : ""));
-                __builder.AddAttribute(26, "type", "button");
-                __builder.AddAttribute(27, "onclick",
+                builder.OpenElement(24, "button");
+                builder.AddAttribute(25, "class", "pill docfilter-pill " + (Active.Contains(t.Key) ? "active" : ""));
+                builder.AddAttribute(26, "type", "button");
+                builder.AddAttribute(27, "onclick",
                         EventCallback.Factory.Create<MouseEventArgs>(this, () => Toggle(t.Key)));
-                __builder.OpenElement(28, "span");
-                __builder.AddAttribute(29, "class", "docfilter-pill-ico");
-                __builder.AddAttribute(30, "aria-hidden", "true");
-                __builder.AddContent(31, t.Icon);
-                __builder.CloseElement();
-                __builder.AddContent(32, t.Label);
-                __builder.AddMarkupContent(33, "\n                    ");
-                __builder.OpenElement(34, "span");
-                __builder.AddAttribute(35, "class", "docfilter-pill-n");
-                __builder.AddContent(36, t.Count);
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.OpenElement(28, "span");
+                builder.AddAttribute(29, "class", "docfilter-pill-ico");
+                builder.AddAttribute(30, "aria-hidden", "true");
+                builder.AddContent(31, t.Icon);
+                builder.CloseElement();
+                builder.AddContent(32, t.Label);
+                builder.AddMarkupContent(33, "\n                    ");
+                builder.OpenElement(34, "span");
+                builder.AddAttribute(35, "class", "docfilter-pill-n");
+                builder.AddContent(36, t.Count);
+                builder.CloseElement();
+                builder.CloseElement();
             }
 
-            __builder.CloseElement();
+            builder.CloseElement();
         }
 
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 }
